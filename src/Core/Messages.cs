@@ -1,0 +1,3 @@
+namespace Valnovik.Common;
+
+public sealed record LockedFeature(string Id, string Title, string Detail, string Group = "");
