@@ -17,6 +17,144 @@ namespace MelriRia.Core
         }
 
         /// <summary>
+        /// Converts one source to the chosen format and saves it in the output folder.
+        /// </summary>
+        /// <exception cref="ConversionException">With a message for the user.</exception>
+        public ConversionResult Convert(string input, System.Action<string> progress)
+        {
+            var kind = SourceKinds.Detect(input)
+                ?? throw ConversionException.Unsupported(System.IO.Path.GetExtension(input).TrimStart('.'));
+            var format = _s.Format;
+            if (!kind.SupportedOutputs().Contains(format)) throw ConversionException.NotSupported(format, kind);
+            if (kind is SourceKind.Keynote or SourceKind.Pages or SourceKind.Numbers)
+                throw new ConversionException(Lang.T("%@ files need Apple's %@, which is on the Mac.", kind.Label(), kind.ToString()));
+
+            progress(Lang.T("Preparing…"));
+            string directory = OutputDirectory(input);
+            string baseName = System.IO.Path.GetFileNameWithoutExtension(input);
+            long inputBytes = FileSize.Bytes(input);
+            var notes = new System.Collections.Generic.List<string>();
+            var codec = _platform.Codec;
+            string work = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"melriria-{System.Guid.NewGuid():N}");
+            System.IO.Directory.CreateDirectory(work);
+            string destination = null;
+            try
+            {
+                string produced;
+                string ext = format.Extension();
+                if (format == OutputFormat.Txt)
+                {
+                    progress(Lang.T("Extracting text…"));
+                    string text = _platform.ExtractText(input, kind) ?? throw new ConversionException(kind == SourceKind.Pdf
+                        ? Lang.T("Text from a PDF needs %@ for Mac for now; text from PowerPoint, Word and Excel files works here.", Lang.AppName)
+                        : Lang.T("The text could not be read."));
+                    if (_s.PageRange.Trim().Length > 0)
+                        notes.Add(Lang.T("Page ranges apply to PDF and picture exports; the text is the whole file."));
+                    produced = System.IO.Path.Combine(work, "text.txt");
+                    System.IO.File.WriteAllText(produced, text);
+                }
+                else if (format == OutputFormat.Pptx)
+                {
+                    progress(Lang.T("Exporting with %@…", kind.ToString()));
+                    produced = System.IO.Path.Combine(work, "export.pptx");
+                    _platform.OfficeExport(input, kind, OutputFormat.Pptx, produced, _s.Grayscale);
+                }
+                else
+                {
+                    string pdf = SourcePdf(input, kind, work, notes, progress);
+                    var pages = PageRange.Parse(_s.PageRange, Qpdf.PageCount(pdf, work));
+                    if (format == OutputFormat.Pdf)
+                    {
+                        string appExport = null;
+                        int restoreFrom = notes.Count, restoreCount = 0;
+                        if (kind is SourceKind.PowerPoint or SourceKind.Word or SourceKind.Excel
+                            && _s.RestoreOriginalImages && Restorer.Supports(input))
+                        {
+                            progress(Lang.T("Restoring original pictures…"));
+                            string restored = System.IO.Path.Combine(work, "restored.pdf");
+                            try
+                            {
+                                var r = Restorer.Restore(pdf, input, restored, work, codec);
+                                if (r.Restored > 0)
+                                    notes.Add(r.Restored == 1
+                                        ? Lang.T("Restored 1 original picture that %@ had re-encoded as JPEG.", kind.ToString())
+                                        : Lang.T("Restored %d original pictures that %@ had re-encoded as JPEG.", r.Restored, kind.ToString()));
+                                if (r.Unmatched > 0)
+                                    notes.Add(r.Unmatched == 1
+                                        ? Lang.T("1 picture couldn’t be matched to an original (cropped or edited in %@) and keeps %@’s encoding.", kind.ToString(), kind.ToString())
+                                        : Lang.T("%d pictures couldn’t be matched to an original (cropped or edited in %@) and keep %@’s encoding.", r.Unmatched, kind.ToString(), kind.ToString()));
+                                if (r.Restored > 0) { appExport = pdf; pdf = restored; }
+                            }
+                            catch (System.Exception e) when (e is ConversionException or System.IO.IOException)
+                            {
+                                notes.Add(Lang.T("Original pictures couldn’t be restored: %@", e.Message));
+                            }
+                            restoreCount = notes.Count - restoreFrom;
+                        }
+                        produced = System.IO.Path.Combine(work, "output.pdf");
+                        ProducePdf(pdf, produced, pages, work, notes, progress, codec,
+                                   appExport, kind.ToString(), restoreFrom, restoreCount);
+                    }
+                    else
+                    {
+                        string selected = SelectPages(pages, pdf, work, codec);
+                        var numbers = pages ?? Enumerable.Range(0, Qpdf.PageCount(selected, work)).ToList();
+                        progress(Lang.T("Rendering %@ at %d dpi…", Lang.Pages(numbers.Count), (int)System.Math.Round(_s.ImageDpi)));
+                        var files = new System.Collections.Generic.List<string>();
+                        if (numbers.Count == 1) produced = System.IO.Path.Combine(work, "page." + ext);
+                        else
+                        {
+                            produced = System.IO.Path.Combine(work, "pages");
+                            System.IO.Directory.CreateDirectory(produced);
+                            ext = null;
+                        }
+                        foreach (int page in numbers)
+                            files.Add(numbers.Count == 1 ? produced
+                                : System.IO.Path.Combine(produced, $"{baseName} {page + 1}.{format.Extension()}"));
+                        _platform.PdfToImages(selected, files, format, _s.ImageDpi, _s.ImageQuality, _s.TransparentBackground);
+                    }
+                }
+
+                progress(Lang.T("Saving…"));
+                destination = Reserve(directory, baseName, ext, input);
+                Move(produced, destination);
+                return new ConversionResult([destination], inputBytes, FileSize.Bytes(destination), notes);
+            }
+            finally
+            {
+                if (destination != null) Release(destination);
+                try { System.IO.Directory.Delete(work, true); }
+                catch (System.Exception e) when (e is System.IO.IOException or System.UnauthorizedAccessException) { }
+            }
+        }
+
+        /// <summary>The source as a PDF: a PDF as it is, anything else exported or typeset into the work folder.</summary>
+        string SourcePdf(string input, SourceKind kind, string work, System.Collections.Generic.List<string> notes, System.Action<string> progress)
+        {
+            if (_s.Grayscale && kind != SourceKind.PowerPoint)
+                notes.Add(Lang.T("Grayscale on Windows comes from PowerPoint's own export, so it is for PowerPoint files; this file keeps its colours."));
+            if (kind == SourceKind.Pdf) return input;
+            string pdf = System.IO.Path.Combine(work, "source.pdf");
+            switch (kind)
+            {
+                case SourceKind.Image:
+                    progress(Lang.T("Placing images…"));
+                    _platform.ImagesToPdf([input], pdf);
+                    break;
+                case SourceKind.Text:
+                    progress(Lang.T("Typesetting text…"));
+                    _platform.TextToPdf(input, pdf);
+                    break;
+                default:
+                    progress(Lang.T("Exporting with %@…", kind.ToString()));
+                    _platform.OfficeExport(input, kind, OutputFormat.Pdf, pdf, _s.Grayscale);
+                    if (_s.Grayscale) notes.Add(Lang.T("Grayscale is PowerPoint's own grayscale export."));
+                    break;
+            }
+            return pdf;
+        }
+
+        /// <summary>
         /// Reserves names under a lock. Two conversions running at once
         /// must never be handed the same name.
         /// </summary>
@@ -34,7 +172,7 @@ namespace MelriRia.Core
                                                 : System.IO.Path.Combine(directory, n + "." + ext);
 
             bool Taken(string u) => Reserved.Contains(u)
-                || (_s.ExistingFilePolicy == OutputExistsPolicy.AddNumber
+                || (_s.ExistingFilePolicy == ExistingFilePolicy.KeepBoth
                     && (System.IO.File.Exists(u) || System.IO.Directory.Exists(u)));
 
             lock (ReservationLock)

@@ -147,7 +147,7 @@ public static class ImageCodec
         for (var line = 0; line < otherLen; line++)
             for (var o = 0; o < target; o++)
             {
-                Array.Clear(acc);
+                Array.Clear(acc, 0, acc.Length);
                 var (start, ws) = taps[o];
                 for (var k = 0; k < ws.Length; k++)
                 {
@@ -232,7 +232,7 @@ public static class ImageCodec
     public static byte[] Flate(byte[] data)
     {
         using var stream = new MemoryStream();
-        using (var z = new ZLibStream(stream, CompressionLevel.SmallestSize, leaveOpen: true)) z.Write(data);
+        using (var z = new ZLibStream(stream, CompressionLevel.Optimal, leaveOpen: true)) z.Write(data);
         return stream.ToArray();
     }
 

@@ -20,8 +20,8 @@ public interface IPixelCodec
     /// <summary>Loads a standalone image file.</summary>
     DecodedPicture DecodeFile(string path, int components);
 
-    /// <summary>Width, height, opaque and bit depth without decoding.</summary>
-    (int width, int height, bool opaque, int depth)? Probe(string path);
+    /// <summary>Width, height, whether it is a JPEG, and its EXIF orientation, without decoding.</summary>
+    (int Width, int Height, bool Jpeg, int Exif)? Probe(string path);
 
     /// <summary>Preview image for a file.</summary>
     byte[] Thumbnail(byte[] fileBytes);
