@@ -162,7 +162,7 @@ namespace MelriRia.Core;
         if (heavy.Overlay is { } overlay)
             args.AddRange(["--overlay", overlay, "--to=" + string.Join(",", heavy.Pages), $"--from=1-{heavy.Pages.Count}", "--", "--remove-unreferenced-resources=yes"]);
         if (password.Length > 0)
-            args.AddRange(["--encrypt", "--user-password=" + password, "--owner-password=" + password, "--bits=256", "--"]);
+            args.AddRange(["--encrypt", password, password, "256", "--"]);   // positional: Debian's qpdf 11.3 has no --user-password
         args.Add(output);
 
         if (File.Exists(output))

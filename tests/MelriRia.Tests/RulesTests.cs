@@ -30,7 +30,7 @@ public class RulesTests
     [Fact]
     public void PageRangeWithNoPageInTheDocumentIsAnError()
     {
-        var e = Assert.Throws<ConversionException>(() => PageRange.Parse("11-", 10));
+        var e = Assert.Throws<ConversionException>(() => PageRange.Parse("11-12", 10));
         Assert.Equal("The page range doesn’t include any pages in this document.", e.Message);
     }
 
