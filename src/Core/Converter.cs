@@ -62,7 +62,8 @@ namespace MelriRia.Core
                 else
                 {
                     string pdf = SourcePdf(input, kind, work, notes, progress);
-                    var pages = PageRange.Parse(_s.PageRange, Qpdf.PageCount(pdf, work));
+                    int pageCount = Qpdf.PageCount(pdf, work);
+                    var pages = PageRange.Parse(_s.PageRange, pageCount);
                     if (format == OutputFormat.Pdf)
                     {
                         string appExport = null;
@@ -98,7 +99,7 @@ namespace MelriRia.Core
                     else
                     {
                         string selected = SelectPages(pages, pdf, work, codec);
-                        var numbers = pages ?? Enumerable.Range(0, Qpdf.PageCount(selected, work)).ToList();
+                        var numbers = pages ?? Enumerable.Range(0, pageCount).ToList();
                         progress(Lang.T("Rendering %@ at %d dpi…", Lang.Pages(numbers.Count), (int)System.Math.Round(_s.ImageDpi)));
                         var files = new System.Collections.Generic.List<string>();
                         if (numbers.Count == 1) produced = System.IO.Path.Combine(work, "page." + ext);

@@ -118,9 +118,10 @@ namespace MelriRia.Core;
         int maxObjectId = 0;
         var heavy = new HeavyPages.Result();
 
+        PdfGraph? graph = null;
         if (options.Policy is not ImagePolicy.Untouched)
         {
-            var graph = PdfGraph.Load(input, work);
+            graph = PdfGraph.Load(input, work);
             maxObjectId = graph.MaxObjectId;
             report.Total = graph.ImageRefs.Count;
             updates = OptimizeImages(graph, input, options.Policy, work, report, codec);
@@ -134,6 +135,25 @@ namespace MelriRia.Core;
                     updates[key] = value;
                 }
                 report.FlattenedPages = heavy.Pages.Count;
+            }
+        }
+
+        //  metadata: /Info leaves the trailer and /Metadata the catalog (Debian's qpdf 11 has no --remove-info or --remove-metadata)
+        if (options.StripMetadata)
+        {
+            graph ??= PdfGraph.Load(input, work);
+            maxObjectId = graph.MaxObjectId;
+            if (graph.Objects["trailer"]?["value"] is JsonObject trailer)
+            {
+                var kept = PdfGraph.Copy(trailer);
+                kept.Remove("/Info");
+                updates["trailer"] = new JsonObject { ["value"] = kept };
+                if (PdfGraph.Str(trailer["/Root"]) is { } root && graph.Value(root) is JsonObject catalog)
+                {
+                    var copy = PdfGraph.Copy(catalog);
+                    copy.Remove("/Metadata");
+                    updates["obj:" + root] = new JsonObject { ["value"] = copy };
+                }
             }
         }
 
@@ -155,8 +175,6 @@ namespace MelriRia.Core;
         args.Add("--compress-streams=y");
         if (options.OptimizeStructure)
             args.AddRange(["--object-streams=generate", "--recompress-flate", "--compression-level=9"]);
-        if (options.StripMetadata)
-            args.AddRange(["--remove-metadata", "--remove-info"]);
         if (options.PageIndices is { } pages)
             args.AddRange(["--pages", ".", string.Join(",", pages.Select(p => p + 1)), "--"]);
         if (heavy.Overlay is { } overlay)

@@ -38,7 +38,7 @@ static class Make
         $"<< {dict} /Length {data.Length} >>\nstream\n{Encoding.Latin1.GetString(data)}\nendstream";
 
     /// <summary>A PDF of the given objects, numbered from 1; object 1 is the catalog.</summary>
-    public static string Pdf(string path, params string[] objects)
+    public static string Pdf(string path, string[] objects, string trailer = "")
     {
         var pdf = new StringBuilder("%PDF-1.7\n");
         var offsets = new List<int>();
@@ -50,7 +50,7 @@ static class Make
         int xref = pdf.Length;
         pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
         foreach (int offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R{trailer} >>\nstartxref\n{xref}\n%%EOF\n");
         File.WriteAllBytes(path, Encoding.Latin1.GetBytes(pdf.ToString()));
         return path;
     }

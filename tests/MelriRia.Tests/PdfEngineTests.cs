@@ -110,6 +110,30 @@ public class PdfEngineTests
     }
 
     [Fact]
+    public void StripRemovesTheInfoAndTheCatalogMetadata()
+    {
+        string dir = Make.Folder();
+        string input = Make.Pdf(Path.Combine(dir, "in.pdf"),
+        [
+            "<< /Type /Catalog /Pages 2 0 R /Metadata 4 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] >>",
+            Make.Stream("/Type /Metadata /Subtype /XML", Encoding.ASCII.GetBytes("<x:xmpmeta/>")),
+            "<< /Author (A. Secret) >>",
+        ], " /Info 5 0 R");
+        string output = Path.Combine(dir, "out.pdf");
+
+        PdfEngine.Process(input, output, new PdfEngine.Options { StripMetadata = true }, dir, Codec);
+
+        var graph = PdfGraph.Load(output, dir);
+        var trailer = (System.Text.Json.Nodes.JsonObject)graph.Objects["trailer"]!["value"]!;
+        Assert.False(trailer.ContainsKey("/Info"));
+        Assert.False(graph.Dictionary(trailer["/Root"])!.ContainsKey("/Metadata"));
+        Assert.DoesNotContain("Secret", graph.Objects.ToJsonString());
+        Assert.Equal(1, Make.Pages(output));
+    }
+
+    [Fact]
     public void QpdfTellsPasswordAndUnreadableFilesApart()
     {
         string dir = Make.Folder();
