@@ -1,34 +1,30 @@
 // Stand-in for the Recycle Bin deletes of Microsoft.VisualBasic.FileIO.FileSystem (absent from Mono),
 // as src/platform/WinPlatform.cs calls them: SendToRecycleBin moves the file or folder into the
 // freedesktop.org home Trash ($XDG_DATA_HOME/Trash, by default ~/.local/share/Trash), with the
-// .trashinfo record that file managers use to show and restore it. DeletePermanently deletes.
+// .trashinfo record that file managers use to show and restore it.
 using System.Text;
 
 namespace Microsoft.VisualBasic.FileIO;
 
-public enum UIOption { OnlyErrorDialogs = 2, AllDialogs = 3 }
+public enum UIOption { OnlyErrorDialogs = 2 }
 
-public enum RecycleOption { DeletePermanently = 2, SendToRecycleBin = 3 }
+public enum RecycleOption { SendToRecycleBin = 3 }
 
 public static class FileSystem
 {
     public static void DeleteFile(string file, UIOption showUI, RecycleOption recycle)
     {
         file = Path.GetFullPath(file);
-        if (!File.Exists(file)) throw new FileNotFoundException("The file was not found.", file);
-        if (recycle == RecycleOption.SendToRecycleBin) Trash(file, dir: false);
-        else File.Delete(file);
+        Trash(File.Exists(file) ? file : throw new FileNotFoundException("The file was not found.", file));
     }
 
     public static void DeleteDirectory(string directory, UIOption showUI, RecycleOption recycle)
     {
         directory = Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar);
-        if (!Directory.Exists(directory)) throw new DirectoryNotFoundException("The folder was not found: " + directory);
-        if (recycle == RecycleOption.SendToRecycleBin) Trash(directory, dir: true);
-        else Directory.Delete(directory, true);
+        Trash(Directory.Exists(directory) ? directory : throw new DirectoryNotFoundException("The folder was not found: " + directory));
     }
 
-    static void Trash(string path, bool dir)
+    static void Trash(string path)
     {
         var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME") is { Length: > 0 } x && Path.IsPathRooted(x)
             ? x : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share");
@@ -53,15 +49,11 @@ public static class FileSystem
             catch (IOException) when (File.Exists(infoFile)) { continue; }
             try
             {
-                if (dir) Directory.Move(path, target);
+                if (Directory.Exists(path)) Directory.Move(path, target);
                 else File.Move(path, target);
                 return;
             }
-            catch
-            {
-                File.Delete(infoFile);
-                throw;
-            }
+            catch { File.Delete(infoFile); throw; }
         }
     }
 }

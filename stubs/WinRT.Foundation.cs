@@ -1,43 +1,30 @@
 // Stand-in for the WinRT basics that src/MelriRia.App/WinCodec.cs and src/platform/WinPlatform.cs
-// touch: Windows.Foundation (async operation, Size, PropertyType), Windows.UI.Color,
-// Windows.Storage.StorageFile, Windows.Storage.Streams (a byte-array buffer, an in-memory
-// random-access stream), byte[].AsBuffer() and IAsyncOperation.AsTask(); async members return Task.
-// Also the helpers the other stand-ins share: running a program, a temporary folder.
+// touch: Windows.Foundation (Size, PropertyType, IAsyncOperation with its AsTask), Windows.UI.Color,
+// Windows.Storage.StorageFile, Windows.Storage.Streams (a buffer over a byte array, an in-memory
+// random-access stream) and byte[].AsBuffer(); async members return Task.
+// Also the helpers the other stand-ins share: a stream's bytes, running a program, a temporary folder.
 using System.Diagnostics;
 using Windows.Foundation;
 using Windows.Storage.Streams;
 
 namespace Windows.Foundation
 {
-    public enum AsyncStatus { Started, Completed, Canceled, Error }
-
-    public delegate void AsyncOperationCompletedHandler<TResult>(IAsyncOperation<TResult> asyncInfo, AsyncStatus asyncStatus);
-
-    /// <summary>Reports once to Completed when it ends (at once when set after that).</summary>
+    /// <summary>An operation over a task (the stand-ins' own async members return Task).</summary>
     public interface IAsyncOperation<TResult>
     {
-        AsyncOperationCompletedHandler<TResult>? Completed { get; set; }
-        TResult GetResults();
+        Task<TResult> Task { get; }
     }
 
-    public struct Size(double width, double height)
-    {
-        public double Width { get; set; } = width;
-        public double Height { get; set; } = height;
-    }
+    public readonly record struct Size(double Width, double Height);
 
-    public enum PropertyType { Empty = 0, UInt16 = 3, Single = 8, Double = 9, String = 12 }
+    public enum PropertyType { UInt16 = 3, Single = 8 }
 }
 
 namespace Windows.UI
 {
-    public struct Color
+    public readonly record struct Color(byte A, byte R, byte G, byte B)
     {
-        public byte A { get; set; }
-        public byte R { get; set; }
-        public byte G { get; set; }
-        public byte B { get; set; }
-        public static Color FromArgb(byte a, byte r, byte g, byte b) => new() { A = a, R = r, G = g, B = b };
+        public static Color FromArgb(byte a, byte r, byte g, byte b) => new(a, r, g, b);
     }
 }
 
@@ -58,32 +45,22 @@ namespace Windows.Storage.Streams
 {
     public interface IBuffer
     {
-        uint Capacity { get; }
-        uint Length { get; set; }
+        uint Length { get; }
     }
 
     /// <summary>A buffer over a byte array, the array itself for <c>bytes.AsBuffer()</c>.</summary>
     public sealed class Buffer : IBuffer
     {
         internal readonly byte[] Bytes;
-        uint length;
-        internal Buffer(byte[] bytes) => (Bytes, length) = (bytes, (uint)bytes.Length);
-        public uint Capacity => (uint)Bytes.Length;
-        public uint Length
-        {
-            get => length;
-            set => length = value <= Capacity ? value : throw new ArgumentOutOfRangeException(nameof(value));
-        }
-        internal static Buffer Of(IBuffer b) => b as Buffer ?? throw new ArgumentException("Not a buffer from AsBuffer.");
+        internal Buffer(byte[] bytes) => (Bytes, Length) = (bytes, (uint)bytes.Length);
+        public uint Length { get; internal set; }
     }
 
-    [Flags]
-    public enum InputStreamOptions : uint { None = 0, Partial = 1, ReadAhead = 2 }
+    public enum InputStreamOptions : uint { None = 0 }
 
     public interface IRandomAccessStream : IDisposable
     {
         ulong Size { get; }
-        ulong Position { get; }
         void Seek(ulong position);
         /// <summary>Reads up to count bytes into the buffer from its start; its Length tells how many.</summary>
         Task<IBuffer> ReadAsync(IBuffer buffer, uint count, InputStreamOptions options);
@@ -93,38 +70,24 @@ namespace Windows.Storage.Streams
 
     public sealed class InMemoryRandomAccessStream : IRandomAccessStream
     {
-        readonly MemoryStream data = new();
-        public ulong Size => (ulong)data.Length;
-        public ulong Position => (ulong)data.Position;
-        public void Seek(ulong position) => data.Position = (long)position;
-        public void Dispose() => data.Dispose();
+        internal readonly MemoryStream Data = new();
+        public ulong Size => (ulong)Data.Length;
+        public void Seek(ulong position) => Data.Position = (long)position;
+        public void Dispose() => Data.Dispose();
 
         public Task<IBuffer> ReadAsync(IBuffer buffer, uint count, InputStreamOptions options)
         {
-            var b = Buffer.Of(buffer);
-            b.Length = (uint)data.Read(b.Bytes, 0, count <= b.Capacity ? (int)count : throw new ArgumentOutOfRangeException(nameof(count)));
-            return Task.FromResult<IBuffer>(b);
+            var b = (Buffer)buffer;
+            b.Length = (uint)Data.Read(b.Bytes, 0, count <= b.Bytes.Length ? (int)count : throw new ArgumentOutOfRangeException(nameof(count)));
+            return Task.FromResult(buffer);
         }
 
         public Task<uint> WriteAsync(IBuffer buffer)
         {
-            var b = Buffer.Of(buffer);
-            data.Write(b.Bytes, 0, (int)b.Length);
+            var b = (Buffer)buffer;
+            Data.Write(b.Bytes, 0, (int)b.Length);
             return Task.FromResult(b.Length);
         }
-    }
-
-    internal static class StreamBytes
-    {
-        /// <summary>Everything from the position to the end.</summary>
-        public static async Task<byte[]> ReadToEndAsync(this IRandomAccessStream stream)
-        {
-            var bytes = new byte[stream.Size - stream.Position];
-            var got = await stream.ReadAsync(new Buffer(bytes), (uint)bytes.Length, InputStreamOptions.None);
-            return got.Length == bytes.Length ? bytes : bytes.AsSpan(0, (int)got.Length).ToArray();
-        }
-
-        public static Task<uint> WriteBytesAsync(this IRandomAccessStream stream, byte[] bytes) => stream.WriteAsync(new Buffer(bytes));
     }
 }
 
@@ -141,22 +104,26 @@ namespace System
 {
     public static class WindowsRuntimeSystemExtensions
     {
-        public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source)
-        {
-            var done = new TaskCompletionSource<TResult>(TaskCreationOptions.RunContinuationsAsynchronously);
-            source.Completed = (op, status) =>
-            {
-                if (status == AsyncStatus.Canceled) { done.TrySetCanceled(); return; }
-                try { done.TrySetResult(op.GetResults()); }
-                catch (Exception e) { done.TrySetException(e); }
-            };
-            return done.Task;
-        }
+        public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source) => source.Task;
     }
 }
 
 namespace MelriRia.Stubs
 {
+    internal static class StreamBytes
+    {
+        /// <summary>Everything from the stream's position to its end (every stream here is in memory).</summary>
+        public static byte[] Rest(this IRandomAccessStream stream)
+        {
+            var data = ((InMemoryRandomAccessStream)stream).Data;
+            var bytes = new byte[data.Length - data.Position];
+            data.Read(bytes, 0, bytes.Length);
+            return bytes;
+        }
+
+        public static void Put(this IRandomAccessStream stream, byte[] bytes) => ((InMemoryRandomAccessStream)stream).Data.Write(bytes, 0, bytes.Length);
+    }
+
     internal static class Tool
     {
         /// <summary>Runs a program to its end: its standard output, or an IOException with its error text.</summary>

@@ -1,8 +1,10 @@
 // Stand-in for WinRT's Windows.Graphics.Imaging, only the members src/MelriRia.App/WinCodec.cs and
-// src/platform/WinPlatform.cs call. Decoding over Mono's System.Drawing (libgdiplus: JPEG, PNG, GIF,
-// BMP, TIFF), HEIC/HEIF through libheif's heif-convert, WebP through dwebp. Encoding: JPEG with
-// LibJpeg.NET (libgdiplus can't write one-component gray JPEGs), PNG and TIFF here, HEIC through
-// heif-enc. No colour management (the mode is accepted and ignored); EXIF orientation from JPEGs.
+// src/platform/WinPlatform.cs call, over Mono's System.Drawing (libgdiplus): it decodes JPEG, PNG, GIF,
+// BMP and TIFF, reads JPEGs' EXIF orientation, turns pictures upright and writes PNG. HEIC/HEIF is decoded
+// by libheif's heif-convert and encoded by heif-enc, WebP decoded by dwebp. Done here: JPEG writing with
+// LibJpeg.NET (libgdiplus can't write one-component gray JPEGs), TIFF writing (libgdiplus's is uncompressed,
+// without resolution, its alpha undeclared), scaling (libgdiplus samples rather than averages when shrinking).
+// No colour management: the mode is accepted and ignored.
 using System.Drawing.Imaging;
 using System.IO.Compression;
 using System.Runtime.InteropServices;
@@ -13,11 +15,11 @@ using Windows.Storage.Streams;
 
 namespace Windows.Graphics.Imaging;
 
-public enum BitmapPixelFormat { Unknown = 0, Gray16 = 57, Gray8 = 62, Bgra8 = 87 }
+public enum BitmapPixelFormat { Gray16 = 57, Gray8 = 62, Bgra8 = 87 }
 public enum BitmapAlphaMode { Premultiplied, Straight, Ignore }
 public enum ExifOrientationMode { IgnoreExifOrientation, RespectExifOrientation }
 public enum ColorManagementMode { DoNotColorManage, ColorManageToSRgb }
-public enum BitmapInterpolationMode { NearestNeighbor, Linear, Cubic, Fant }
+public enum BitmapInterpolationMode { Fant = 3 }
 
 public sealed class BitmapTransform
 {
@@ -25,8 +27,7 @@ public sealed class BitmapTransform
     public uint ScaledHeight { get; set; }
     public BitmapInterpolationMode InterpolationMode { get; set; }
 
-    internal Raster Apply(Raster r) => ScaledWidth > 0 && ScaledHeight > 0
-        ? r.Scale((int)ScaledWidth, (int)ScaledHeight, InterpolationMode == BitmapInterpolationMode.NearestNeighbor) : r;
+    internal Raster Apply(Raster r) => ScaledWidth > 0 && ScaledHeight > 0 ? r.Scale((int)ScaledWidth, (int)ScaledHeight) : r;
 }
 
 public sealed class BitmapTypedValue(object value, PropertyType type)
@@ -65,24 +66,19 @@ public sealed class PixelDataProvider(byte[] data)
 public sealed class SoftwareBitmap : IDisposable
 {
     internal readonly Raster Raster;
-    internal SoftwareBitmap(Raster raster, BitmapPixelFormat format, BitmapAlphaMode alpha)
-        => (Raster, BitmapPixelFormat, BitmapAlphaMode) = (raster, format, alpha);
-    public BitmapPixelFormat BitmapPixelFormat { get; }
-    public BitmapAlphaMode BitmapAlphaMode { get; }
-    public int PixelWidth => Raster.Width;
-    public int PixelHeight => Raster.Height;
+    internal readonly BitmapPixelFormat Format;
+    internal readonly BitmapAlphaMode Alpha;
+    internal SoftwareBitmap(Raster raster, BitmapPixelFormat format, BitmapAlphaMode alpha) => (Raster, Format, Alpha) = (raster, format, alpha);
     public void Dispose() { }
 }
 
 public sealed class BitmapDecoder
 {
     public static Guid JpegDecoderId { get; } = new("9456a480-e88b-43ea-9e73-0b2d9b71b1ca");
-    public static Guid PngDecoderId { get; } = new("389ea17b-5078-4cde-b6ef-25c15175c751");
-    public static Guid GifDecoderId { get; } = new("381dda3c-9ce9-4834-a23e-1f98f8fc52be");
-    public static Guid BmpDecoderId { get; } = new("6b462062-7cbf-400d-9fdb-813dd10f2778");
-    public static Guid TiffDecoderId { get; } = new("b54e85d9-fe23-499f-8b88-6acea713752b");
-    public static Guid HeifDecoderId { get; } = new("e9a4a80a-44fe-4de4-8971-7150b10a5199");
-    public static Guid WebpDecoderId { get; } = new("7693e886-51c9-4070-8419-9f70738ec8fa");
+    // WIC's ids of the other decoders, for DecoderInformation.
+    static readonly Guid Png = new("389ea17b-5078-4cde-b6ef-25c15175c751"), Gif = new("381dda3c-9ce9-4834-a23e-1f98f8fc52be"),
+        Bmp = new("6b462062-7cbf-400d-9fdb-813dd10f2778"), Tiff = new("b54e85d9-fe23-499f-8b88-6acea713752b"),
+        Heif = new("e9a4a80a-44fe-4de4-8971-7150b10a5199"), Webp = new("7693e886-51c9-4070-8419-9f70738ec8fa");
 
     readonly Raster raster;
     readonly int orientation; // EXIF 1-8, 0 when the file has none
@@ -99,32 +95,38 @@ public sealed class BitmapDecoder
     public BitmapPixelFormat BitmapPixelFormat { get; }
     public uint PixelWidth => (uint)raster.Width;
     public uint PixelHeight => (uint)raster.Height;
-    bool Turned => orientation >= 5;
-    public uint OrientedPixelWidth => Turned ? PixelHeight : PixelWidth;
-    public uint OrientedPixelHeight => Turned ? PixelWidth : PixelHeight;
+    public uint OrientedPixelWidth => orientation >= 5 ? PixelHeight : PixelWidth;
+    public uint OrientedPixelHeight => orientation >= 5 ? PixelWidth : PixelHeight;
 
     public static Task<BitmapDecoder> CreateAsync(IRandomAccessStream stream) => Create(null, stream);
     public static Task<BitmapDecoder> CreateAsync(Guid decoderId, IRandomAccessStream stream) => Create(decoderId, stream);
 
-    static async Task<BitmapDecoder> Create(Guid? wanted, IRandomAccessStream stream)
+    static Task<BitmapDecoder> Create(Guid? wanted, IRandomAccessStream stream)
     {
-        var bytes = await stream.ReadToEndAsync();
-        return await Task.Run(() =>
+        var bytes = stream.Rest();
+        return Task.Run(() =>
         {
             var codec = Sniff(bytes) ?? throw new NotSupportedException("No decoder for this picture format.");
             if (wanted is { } w && w != codec) throw new InvalidDataException("The data is not in the decoder's format.");
-            var (components, orientation) = codec == JpegDecoderId ? JpegInfo(bytes) : (0, 0);
-            var format = components == 1 ? BitmapPixelFormat.Gray8 : BitmapPixelFormat.Bgra8;
-            if (codec == PngDecoderId && bytes.Length > 25 && bytes[25] == 0) // colour type 0: gray
+            using var temp = new TempFolder();
+            File.WriteAllBytes(temp["in"], bytes);
+            if (codec == Heif) Tool.Run("heif-convert", temp["in"], temp["out.png"]);
+            if (codec == Webp) Tool.Run("dwebp", temp["in"], "-o", temp["out.png"]);
+            // heif-convert numbers its outputs (out-1.png, ...) when the file holds several images.
+            var file = codec != Heif && codec != Webp ? temp["in"] : File.Exists(temp["out.png"]) ? temp["out.png"] : temp["out-1.png"];
+            using var bitmap = new Bitmap(file); // from a file: libgdiplus reads EXIF data only there
+            var format = BitmapPixelFormat.Bgra8;
+            if (codec == JpegDecoderId && ((ImageFlags)bitmap.Flags).HasFlag(ImageFlags.ColorSpaceGray)) format = BitmapPixelFormat.Gray8;
+            if (codec == Png && bytes[25] == 0) // IHDR colour type 0: gray
                 format = bytes[24] == 16 ? BitmapPixelFormat.Gray16 : BitmapPixelFormat.Gray8;
-            if (codec == HeifDecoderId) bytes = ToPng(bytes, "heif", (i, o) => Tool.Run("heif-convert", i, o));
-            if (codec == WebpDecoderId) bytes = ToPng(bytes, "webp", (i, o) => Tool.Run("dwebp", i, "-o", o));
-            using var bitmap = new Bitmap(new MemoryStream(bytes));
-            if (codec == TiffDecoderId && Tag(bitmap, 0x106) is 0 or 1 && Tag(bitmap, 0x115) == 1) // photometric, samples
+            if (codec == Tiff && Tag(bitmap, 0x106) is 0 or 1 && Tag(bitmap, 0x115) == 1) // photometric, samples
                 format = Tag(bitmap, 0x102) == 16 ? BitmapPixelFormat.Gray16 : BitmapPixelFormat.Gray8;
             var raster = Raster.From(bitmap);
-            if (components == 4) // libgdiplus hands CMYK JPEGs over with red and blue swapped
+            if (codec == JpegDecoderId && bitmap.PixelFormat == PixelFormat.Format32bppRgb) // CMYK: libgdiplus swaps red and blue
                 for (int i = 0; i < raster.Bgra.Length; i += 4) (raster.Bgra[i], raster.Bgra[i + 2]) = (raster.Bgra[i + 2], raster.Bgra[i]);
+            // libgdiplus gives the EXIF value in the file's byte order: the orientation is the byte that isn't 0.
+            int orientation = codec == JpegDecoderId && bitmap.PropertyIdList.Contains(0x112)
+                && bitmap.GetPropertyItem(0x112).Value is [var a, var b, ..] && (a | b) is >= 1 and <= 8 ? a | b : 0;
             return new BitmapDecoder(codec, raster, format, orientation);
         });
     }
@@ -140,55 +142,14 @@ public sealed class BitmapDecoder
     static Guid? Sniff(byte[] b)
     {
         bool At(int offset, string ascii) => b.Length >= offset + ascii.Length && ascii.Select((c, i) => b[offset + i] == c).All(x => x);
-        return At(0, "\xFF\xD8\xFF") ? JpegDecoderId : At(0, "\x89PNG\r\n\x1A\n") ? PngDecoderId : At(0, "GIF8") ? GifDecoderId
-            : At(0, "BM") ? BmpDecoderId : At(0, "II*\0") || At(0, "MM\0*") ? TiffDecoderId
-            : At(0, "RIFF") && At(8, "WEBP") ? WebpDecoderId
-            : At(4, "ftyp") && "heic heix hevc hevx heim heis mif1 msf1 avif".Split(' ').Any(brand => At(8, brand)) ? HeifDecoderId
+        return At(0, "\xFF\xD8\xFF") ? JpegDecoderId : At(0, "\x89PNG\r\n\x1A\n") && b.Length > 25 ? Png : At(0, "GIF8") ? Gif
+            : At(0, "BM") ? Bmp : At(0, "II*\0") || At(0, "MM\0*") ? Tiff : At(0, "RIFF") && At(8, "WEBP") ? Webp
+            : At(4, "ftyp") && "heic heix hevc hevx heim heis mif1 msf1 avif".Split(' ').Any(brand => At(8, brand)) ? Heif
             : null;
-    }
-
-    /// <summary>The picture turned into PNG by a program given the input and output paths.</summary>
-    static byte[] ToPng(byte[] bytes, string extension, Action<string, string> run)
-    {
-        using var temp = new TempFolder();
-        File.WriteAllBytes(temp["in." + extension], bytes);
-        run(temp["in." + extension], temp["out.png"]);
-        // heif-convert numbers its outputs (out-1.png, ...) when the file holds several images.
-        return File.ReadAllBytes(File.Exists(temp["out.png"]) ? temp["out.png"] : temp["out-1.png"]);
     }
 
     static int? Tag(Image image, int id) =>
         image.PropertyIdList.Contains(id) && image.GetPropertyItem(id) is { Value.Length: >= 2 } p ? BitConverter.ToUInt16(p.Value, 0) : null;
-
-    /// <summary>The component count in the frame header and the EXIF orientation (0 if none) of a JPEG.</summary>
-    static (int Components, int Orientation) JpegInfo(byte[] j)
-    {
-        int components = 0, orientation = 0;
-        for (int i = 2; i + 4 <= j.Length && j[i] == 0xFF;)
-        {
-            int m = j[i + 1], length = j[i + 2] << 8 | j[i + 3], end = Math.Min(j.Length, i + 2 + length);
-            if (m == 0xFF) { i++; continue; }
-            if (m is 0x01 or (>= 0xD0 and <= 0xD8)) { i += 2; continue; }
-            if (m is 0xDA or 0xD9) break;
-            if (m is >= 0xC0 and <= 0xCF and not (0xC4 or 0xC8 or 0xCC) && i + 9 < end) components = j[i + 9];
-            if (m == 0xE1 && i + 10 < end && "Exif\0\0".Select((c, k) => j[i + 4 + k] == c).All(x => x))
-                orientation = TiffOrientation(j, i + 10, end);
-            i += 2 + length;
-        }
-        return (components, orientation);
-    }
-
-    /// <summary>Tag 0x0112 of IFD0 in the TIFF structure from start to end, 0 if absent.</summary>
-    static int TiffOrientation(byte[] b, int start, int end)
-    {
-        bool little = b[start] == 'I';
-        int U16(long p) => p < start || p + 2 > end ? -1 : little ? b[p] | b[p + 1] << 8 : b[p] << 8 | b[p + 1];
-        long ifd = start + (long)(uint)(U16(start + (little ? 6 : 4)) << 16 | U16(start + (little ? 4 : 6)));
-        for (int k = 0, count = U16(ifd); k < count; k++)
-            if (U16(ifd + 2 + 12 * k) == 0x0112 && U16(ifd + 4 + 12 * k) == 3)
-                return U16(ifd + 10 + 12 * k) is >= 1 and <= 8 and var o ? o : 0;
-        return 0;
-    }
 }
 
 public sealed class BitmapEncoder
@@ -211,7 +172,7 @@ public sealed class BitmapEncoder
         if (!new[] { JpegEncoderId, PngEncoderId, TiffEncoderId, HeifEncoderId }.Contains(codec)) throw new NotSupportedException("No such encoder.");
         (this.codec, this.stream) = (codec, stream);
         foreach (var option in options)
-            quality = option.Key == "ImageQuality" && (codec == JpegEncoderId || codec == HeifEncoderId)
+            quality = option.Key == "ImageQuality" && option.Value.Type == PropertyType.Single && (codec == JpegEncoderId || codec == HeifEncoderId)
                 ? Math.Clamp(Convert.ToDouble(option.Value.Value), 0, 1)
                 : throw new ArgumentException($"The encoder has no option {option.Key}.");
     }
@@ -229,25 +190,23 @@ public sealed class BitmapEncoder
             pixelFormat == BitmapPixelFormat.Gray8, alphaMode, dpiX, dpiY);
 
     public void SetSoftwareBitmap(SoftwareBitmap bitmap) =>
-        (raster, gray, alpha) = (bitmap.Raster, bitmap.BitmapPixelFormat == BitmapPixelFormat.Gray8, bitmap.BitmapAlphaMode);
+        (raster, gray, alpha) = (bitmap.Raster, bitmap.Format == BitmapPixelFormat.Gray8, bitmap.Alpha);
 
     /// <summary>Writes the picture into the stream; alpha is kept (PNG, TIFF, HEIC) unless the mode is Ignore.</summary>
-    public Task FlushAsync() => Task.Run(async () =>
+    public Task FlushAsync() => Task.Run(() =>
     {
         var r = BitmapTransform.Apply(raster ?? throw new InvalidOperationException("No pixels were set."));
         int channels = gray ? 1 : alpha == BitmapAlphaMode.Ignore ? 3 : 4;
-        byte[] bytes;
-        if (codec == JpegEncoderId) bytes = Encode.Jpeg(r, gray, quality, dpiX, dpiY);
-        else if (codec == PngEncoderId) bytes = Encode.Png(r, channels, dpiX, dpiY);
-        else if (codec == TiffEncoderId) bytes = Encode.Tiff(r, channels, dpiX, dpiY);
+        if (codec == JpegEncoderId) stream.Put(Encode.Jpeg(r, gray, quality, dpiX, dpiY));
+        else if (codec == TiffEncoderId) stream.Put(Encode.Tiff(r, channels, dpiX, dpiY));
+        else if (codec == PngEncoderId) stream.Put(r.Png(channels == 4));
         else
         {
             using var temp = new TempFolder();
-            File.WriteAllBytes(temp["in.png"], Encode.Png(r, channels, dpiX, dpiY));
+            File.WriteAllBytes(temp["in.png"], r.Png(channels == 4));
             Tool.Run("heif-enc", "-q", ((int)Math.Round(quality * 100)).ToString(), temp["in.png"], "-o", temp["out.heic"]);
-            bytes = File.ReadAllBytes(temp["out.heic"]);
+            stream.Put(File.ReadAllBytes(temp["out.heic"]));
         }
-        await stream.WriteBytesAsync(bytes);
     });
 }
 
@@ -256,12 +215,21 @@ internal sealed record Raster(int Width, int Height, byte[] Bgra)
 {
     public static Raster From(Bitmap bitmap)
     {
-        int w = bitmap.Width, h = bitmap.Height;
-        var bgra = new byte[w * h * 4];
-        var data = bitmap.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-        try { for (int y = 0; y < h; y++) Marshal.Copy(data.Scan0 + y * data.Stride, bgra, y * w * 4, w * 4); }
+        var bgra = new byte[bitmap.Width * bitmap.Height * 4];
+        var data = bitmap.LockBits(new(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+        try { Marshal.Copy(data.Scan0, bgra, 0, bgra.Length); } // 32-bit rows need no padding
         finally { bitmap.UnlockBits(data); }
-        return new(w, h, bgra);
+        return new(bitmap.Width, bitmap.Height, bgra);
+    }
+
+    /// <summary>A System.Drawing bitmap of the pixels, with their alpha or (into a 24-bit one) without.</summary>
+    Bitmap ToBitmap(bool alpha = true)
+    {
+        var bitmap = new Bitmap(Width, Height, alpha ? PixelFormat.Format32bppArgb : PixelFormat.Format24bppRgb);
+        var data = bitmap.LockBits(new(0, 0, Width, Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+        try { Marshal.Copy(Bgra, 0, data.Scan0, Bgra.Length); }
+        finally { bitmap.UnlockBits(data); }
+        return bitmap;
     }
 
     public static Raster Import(BitmapPixelFormat format, BitmapAlphaMode alpha, int w, int h, byte[] pixels)
@@ -312,65 +280,52 @@ internal sealed record Raster(int Width, int Height, byte[] Bgra)
     public Raster Orient(int orientation)
     {
         if (orientation is < 2 or > 8) return this;
-        int W = Width, H = Height, w = orientation >= 5 ? H : W, h = orientation >= 5 ? W : H;
-        var o = new byte[Bgra.Length];
-        for (int y = 0; y < h; y++)
-            for (int x = 0; x < w; x++)
-            {
-                var (sx, sy) = orientation switch
-                {
-                    2 => (W - 1 - x, y), 3 => (W - 1 - x, H - 1 - y), 4 => (x, H - 1 - y),
-                    5 => (y, x), 6 => (y, H - 1 - x), 7 => (W - 1 - y, H - 1 - x), _ => (W - 1 - y, x),
-                };
-                System.Buffer.BlockCopy(Bgra, (sy * W + sx) * 4, o, (y * w + x) * 4, 4);
-            }
-        return new(w, h, o);
+        using var bitmap = ToBitmap();
+        bitmap.RotateFlip(orientation switch
+        {
+            2 => RotateFlipType.RotateNoneFlipX, 3 => RotateFlipType.Rotate180FlipNone, 4 => RotateFlipType.RotateNoneFlipY,
+            5 => RotateFlipType.Rotate90FlipX, 6 => RotateFlipType.Rotate90FlipNone, 7 => RotateFlipType.Rotate270FlipX,
+            _ => RotateFlipType.Rotate270FlipNone,
+        });
+        return From(bitmap);
     }
 
-    /// <summary>Resampled by area coverage (Fant's method) or to the nearest pixel, colours weighted by alpha.</summary>
-    public Raster Scale(int w, int h, bool nearest)
+    /// <summary>Resampled by area (Fant's method): each new pixel averages the source area it covers, colours weighted by alpha.</summary>
+    public Raster Scale(int w, int h)
     {
         if (w == Width && h == Height) return this;
-        var xs = Weights(Width, w, nearest);
-        var ys = Weights(Height, h, nearest);
-        var rows = new float[w * Height * 4]; // the horizontal pass, premultiplied
-        for (int y = 0; y < Height; y++)
-            for (int x = 0; x < w; x++)
-                foreach (var (s, k) in xs[x])
-                {
-                    int p = (y * Width + s) * 4, q = (y * w + x) * 4;
-                    float a = Bgra[p + 3] * k;
-                    for (int c = 0; c < 3; c++) rows[q + c] += Bgra[p + c] * a;
-                    rows[q + 3] += a;
-                }
+        double sx = (double)Width / w, sy = (double)Height / h;
         var o = new byte[w * h * 4];
-        var sum = new float[4];
-        for (int y = 0; y < h; y++)
-            for (int x = 0; x < w; x++)
+        var sum = new double[4];
+        for (int ty = 0; ty < h; ty++)
+            for (int tx = 0; tx < w; tx++)
             {
                 Array.Clear(sum, 0, 4);
-                foreach (var (s, k) in ys[y])
-                    for (int c = 0; c < 4; c++) sum[c] += rows[(s * w + x) * 4 + c] * k;
-                for (int c = 0; c < 4; c++)
-                    o[(y * w + x) * 4 + c] = (byte)Math.Max(0, Math.Min(255, Math.Round(c == 3 ? sum[3] : sum[3] > 0 ? sum[c] / sum[3] : 0)));
+                for (int y = (int)(ty * sy); y < Math.Min(Height, (ty + 1) * sy); y++)
+                    for (int x = (int)(tx * sx); x < Math.Min(Width, (tx + 1) * sx); x++)
+                    {
+                        double k = (Math.Min((tx + 1) * sx, x + 1) - Math.Max(tx * sx, x)) * (Math.Min((ty + 1) * sy, y + 1) - Math.Max(ty * sy, y));
+                        int p = (y * Width + x) * 4;
+                        for (int c = 0; c < 3; c++) sum[c] += Bgra[p + c] * Bgra[p + 3] * k;
+                        sum[3] += Bgra[p + 3] * k;
+                    }
+                int q = (ty * w + tx) * 4;
+                for (int c = 0; c < 3; c++) o[q + c] = sum[3] > 0 ? (byte)Math.Round(sum[c] / sum[3]) : (byte)0;
+                o[q + 3] = (byte)Math.Round(sum[3] / (sx * sy));
             }
         return new(w, h, o);
     }
 
-    static (int Source, float Weight)[][] Weights(int source, int target, bool nearest)
+    public byte[] Png(bool alpha)
     {
-        double step = (double)source / target;
-        return [.. Enumerable.Range(0, target).Select(i =>
-        {
-            if (nearest) return new[] { (Math.Min(source - 1, (int)((i + 0.5) * step)), 1f) };
-            double from = i * step, to = from + step;
-            return [.. Enumerable.Range((int)from, source - (int)from).TakeWhile(s => s < to)
-                .Select(s => (s, (float)((Math.Min(to, s + 1) - Math.Max(from, s)) / step)))];
-        })];
+        using var bitmap = ToBitmap(alpha);
+        using var o = new MemoryStream();
+        bitmap.Save(o, ImageFormat.Png);
+        return o.ToArray();
     }
 }
 
-/// <summary>The file formats the encoder writes.</summary>
+/// <summary>The file formats the encoder writes itself.</summary>
 internal static class Encode
 {
     public static byte[] Jpeg(Raster r, bool gray, double quality, double dpiX, double dpiY)
@@ -389,29 +344,6 @@ internal static class Encode
         for (int y = 0; y < r.Height; y++) jpeg.jpeg_write_scanlines([samples.AsSpan(y * stride, stride).ToArray()], 1);
         jpeg.jpeg_finish_compress();
         return output.ToArray();
-    }
-
-    /// <summary>8-bit PNG: gray (1 channel), RGB (3) or RGBA (4), unfiltered rows, the resolution in pHYs.</summary>
-    public static byte[] Png(Raster r, int channels, double dpiX, double dpiY)
-    {
-        var samples = r.Samples(channels);
-        int stride = r.Width * channels;
-        var raw = new byte[(stride + 1) * r.Height];
-        for (int y = 0; y < r.Height; y++) System.Buffer.BlockCopy(samples, y * stride, raw, y * (stride + 1) + 1, stride);
-        using var o = new MemoryStream();
-        o.Write([0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 0x1A, 10]);
-        void Chunk(string type, byte[] data)
-        {
-            byte[] typed = [.. type.Select(c => (byte)c), .. data];
-            o.Write(BigEndian((uint)data.Length));
-            o.Write(typed);
-            o.Write(BigEndian(Crc32(typed)));
-        }
-        Chunk("IHDR", [.. BigEndian((uint)r.Width), .. BigEndian((uint)r.Height), 8, (byte)(channels == 1 ? 0 : channels == 3 ? 2 : 6), 0, 0, 0]);
-        Chunk("pHYs", [.. BigEndian((uint)Math.Round(dpiX / 0.0254)), .. BigEndian((uint)Math.Round(dpiY / 0.0254)), 1]);
-        Chunk("IDAT", Zlib(raw));
-        Chunk("IEND", []);
-        return o.ToArray();
     }
 
     /// <summary>Baseline little-endian TIFF: one Deflate strip with horizontal differencing, alpha unassociated.</summary>
@@ -443,8 +375,7 @@ internal static class Encode
         return o.ToArray();
     }
 
-    static byte[] BigEndian(uint v) => [(byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v];
-
+    /// <summary>The zlib format: a header, the Deflate data, the Adler-32 sum big-endian.</summary>
     static byte[] Zlib(byte[] data)
     {
         using var o = new MemoryStream();
@@ -452,12 +383,7 @@ internal static class Encode
         using (var d = new DeflateStream(o, CompressionLevel.Optimal, true)) d.Write(data, 0, data.Length);
         uint a = 1, b = 0;
         foreach (var x in data) { a = (a + x) % 65521; b = (b + a) % 65521; }
-        o.Write(BigEndian(b << 16 | a));
+        o.Write([(byte)(b >> 8), (byte)b, (byte)(a >> 8), (byte)a]);
         return o.ToArray();
     }
-
-    static readonly uint[] CrcTable = [.. Enumerable.Range(0, 256).Select(n =>
-        Enumerable.Range(0, 8).Aggregate((uint)n, (c, _) => (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1))];
-
-    static uint Crc32(byte[] data) => ~data.Aggregate(0xFFFFFFFF, (c, x) => CrcTable[(c ^ x) & 0xFF] ^ (c >> 8));
 }

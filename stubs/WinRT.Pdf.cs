@@ -1,5 +1,5 @@
 // Stand-in for WinRT's Windows.Data.Pdf over poppler: pdfinfo for the pages and their sizes,
-// pdftocairo to render one page; only the members src/MelriRia.App/WinCodec.cs and
+// pdftocairo to render one page as PNG; only the members src/MelriRia.App/WinCodec.cs and
 // src/platform/WinPlatform.cs call. A document given as a stream is written to a temporary
 // file for each run of a tool, and the temporary folder is removed after it.
 using System.Globalization;
@@ -41,10 +41,10 @@ public sealed class PdfDocument
 
     public static Task<PdfDocument> LoadFromFileAsync(StorageFile file) => Task.Run(() => new PdfDocument(file.Path, null));
 
-    public static async Task<PdfDocument> LoadFromStreamAsync(IRandomAccessStream inputStream)
+    public static Task<PdfDocument> LoadFromStreamAsync(IRandomAccessStream inputStream)
     {
-        var bytes = await inputStream.ReadToEndAsync();
-        return await Task.Run(() => new PdfDocument(null, bytes));
+        var bytes = inputStream.Rest();
+        return Task.Run(() => new PdfDocument(null, bytes));
     }
 
     public PdfPage GetPage(uint pageIndex) => pageIndex < PageCount
@@ -72,57 +72,34 @@ public sealed class PdfPageRenderOptions
 public sealed class PdfPage : IDisposable
 {
     readonly PdfDocument document;
+    readonly uint index;
 
-    internal PdfPage(PdfDocument document, uint index, Size size) => (this.document, Index, Size) = (document, index, size);
+    internal PdfPage(PdfDocument document, uint index, Size size) => (this.document, this.index, Size) = (document, index, size);
 
-    public uint Index { get; }
     /// <summary>The cropped, rotated page in device-independent pixels (1/96 inch).</summary>
     public Size Size { get; }
 
     /// <summary>
-    /// The page drawn at the destination size (the page's own size for 0; one side alone keeps the
-    /// proportions) over the background colour, encoded with the chosen encoder.
+    /// The page drawn as PNG at the destination size (the page's own size for 0; one side alone keeps the
+    /// proportions) over a white or (alpha 0) a transparent background, the two pdftocairo draws on.
     /// </summary>
-    public Task RenderToStreamAsync(IRandomAccessStream outputStream, PdfPageRenderOptions options) => Task.Run(async () =>
+    public Task RenderToStreamAsync(IRandomAccessStream outputStream, PdfPageRenderOptions options) => Task.Run(() =>
     {
+        var bg = options.BackgroundColor;
+        bool white = bg is { A: 255, R: 255, G: 255, B: 255 };
+        if (options.BitmapEncoderId != BitmapEncoder.PngEncoderId || !white && bg.A != 0)
+            throw new NotSupportedException("Pages are rendered to PNG over white or transparent only.");
         uint w = options.DestinationWidth, h = options.DestinationHeight;
         if (w == 0 && h == 0) (w, h) = ((uint)Math.Max(1, Math.Round(Size.Width)), (uint)Math.Max(1, Math.Round(Size.Height)));
         else if (w == 0) w = (uint)Math.Max(1, Math.Round(h * Size.Width / Size.Height));
         else if (h == 0) h = (uint)Math.Max(1, Math.Round(w * Size.Height / Size.Width));
-        var bg = options.BackgroundColor;
-        bool white = bg is { A: 255, R: 255, G: 255, B: 255 };
-        string n = (Index + 1).ToString(CultureInfo.InvariantCulture);
-        var png = document.WithFile((file, temp) =>
+        string n = (index + 1).ToString(CultureInfo.InvariantCulture);
+        outputStream.Put(document.WithFile((file, temp) =>
         {
             Tool.Run("pdftocairo", [.. new[] { "-png", "-singlefile", "-f", n, "-l", n, "-scale-to-x", w.ToString(),
                 "-scale-to-y", h.ToString() }, .. white ? Array.Empty<string>() : ["-transp"], file, temp["page"]]);
             return File.ReadAllBytes(temp["page.png"]);
-        });
-        if (options.BitmapEncoderId == BitmapEncoder.PngEncoderId && (white || bg.A == 0))
-        {
-            await outputStream.WriteBytesAsync(png);
-            return;
-        }
-        // Any other background is laid under the transparent page; any other format re-encodes.
-        using var source = new InMemoryRandomAccessStream();
-        await source.WriteBytesAsync(png);
-        source.Seek(0);
-        var decoder = await BitmapDecoder.CreateAsync(source);
-        var px = (await decoder.GetPixelDataAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Straight, new BitmapTransform(),
-            ExifOrientationMode.IgnoreExifOrientation, ColorManagementMode.DoNotColorManage)).DetachPixelData();
-        if (!white && bg.A > 0)
-            for (int i = 0; i < px.Length; i += 4)
-            {
-                int a = px[i + 3], under = bg.A * (255 - a) / 255, total = a + under;
-                if (total == 0) continue;
-                px[i] = (byte)((px[i] * a + bg.B * under) / total);
-                px[i + 1] = (byte)((px[i + 1] * a + bg.G * under) / total);
-                px[i + 2] = (byte)((px[i + 2] * a + bg.R * under) / total);
-                px[i + 3] = (byte)total;
-            }
-        var encoder = await BitmapEncoder.CreateAsync(options.BitmapEncoderId, outputStream);
-        encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Straight, decoder.PixelWidth, decoder.PixelHeight, 96, 96, px);
-        await encoder.FlushAsync();
+        }));
     });
 
     public void Dispose() { }
