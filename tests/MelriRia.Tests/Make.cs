@@ -10,13 +10,15 @@ static class Make
 {
     public static IPixelCodec Codec => new WinPlatform().Codec;
 
-    /// <summary>A new empty folder under the temporary folder.</summary>
-    public static string Folder()
+    static readonly string Root = Path.Combine(Path.GetTempPath(), "melriria-tests-" + Guid.NewGuid().ToString("N"));
+
+    static Make() => AppDomain.CurrentDomain.DomainUnload += (_, _) =>
     {
-        string dir = Path.Combine(Path.GetTempPath(), "melriria-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    };
+
+    /// <summary>A new empty folder, removed when the tests end.</summary>
+    public static string Folder() => Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
 
     /// <summary>Photograph-like samples: smooth gradients with grain, thousands of distinct colours.</summary>
     public static byte[] Photo(int width, int height, int components = 3, int seed = 1)
