@@ -66,7 +66,7 @@ namespace MelriRia.Core
                     var pages = PageRange.Parse(_s.PageRange, pageCount);
                     if (format == OutputFormat.Pdf)
                     {
-                        string appExport = null;
+                        string appExport = null, app = kind.ToString();
                         int restoreFrom = notes.Count, restoreCount = 0;
                         if (kind is SourceKind.PowerPoint or SourceKind.Word or SourceKind.Excel
                             && _s.RestoreOriginalImages && Restorer.Supports(input))
@@ -78,12 +78,12 @@ namespace MelriRia.Core
                                 var r = Restorer.Restore(pdf, input, restored, work, codec);
                                 if (r.Restored > 0)
                                     notes.Add(r.Restored == 1
-                                        ? Lang.T("Restored 1 original picture that %@ had re-encoded as JPEG.", kind.ToString())
-                                        : Lang.T("Restored %d original pictures that %@ had re-encoded as JPEG.", r.Restored, kind.ToString()));
+                                        ? Lang.T("Restored 1 original picture that %@ had re-encoded as JPEG.", app)
+                                        : Lang.T("Restored %d original pictures that %@ had re-encoded as JPEG.", r.Restored, app));
                                 if (r.Unmatched > 0)
                                     notes.Add(r.Unmatched == 1
-                                        ? Lang.T("1 picture couldn’t be matched to an original (cropped or edited in %@) and keeps %@’s encoding.", kind.ToString(), kind.ToString())
-                                        : Lang.T("%d pictures couldn’t be matched to an original (cropped or edited in %@) and keep %@’s encoding.", r.Unmatched, kind.ToString(), kind.ToString()));
+                                        ? Lang.T("1 picture couldn’t be matched to an original (cropped or edited in %@) and keeps %@’s encoding.", app, app)
+                                        : Lang.T("%d pictures couldn’t be matched to an original (cropped or edited in %@) and keep %@’s encoding.", r.Unmatched, app, app));
                                 if (r.Restored > 0) { appExport = pdf; pdf = restored; }
                             }
                             catch (System.Exception e) when (e is ConversionException or System.IO.IOException)
@@ -94,24 +94,18 @@ namespace MelriRia.Core
                         }
                         produced = System.IO.Path.Combine(work, "output.pdf");
                         ProducePdf(pdf, produced, pages, work, notes, progress, codec,
-                                   appExport, kind.ToString(), restoreFrom, restoreCount);
+                                   appExport, app, restoreFrom, restoreCount);
                     }
                     else
                     {
                         string selected = SelectPages(pages, pdf, work, codec);
                         var numbers = pages ?? Enumerable.Range(0, pageCount).ToList();
                         progress(Lang.T("Rendering %@ at %d dpi…", Lang.Pages(numbers.Count), (int)System.Math.Round(_s.ImageDpi)));
-                        var files = new System.Collections.Generic.List<string>();
-                        if (numbers.Count == 1) produced = System.IO.Path.Combine(work, "page." + ext);
-                        else
-                        {
-                            produced = System.IO.Path.Combine(work, "pages");
-                            System.IO.Directory.CreateDirectory(produced);
-                            ext = null;
-                        }
-                        foreach (int page in numbers)
-                            files.Add(numbers.Count == 1 ? produced
-                                : System.IO.Path.Combine(produced, $"{baseName} {page + 1}.{format.Extension()}"));
+                        bool one = numbers.Count == 1;
+                        produced = System.IO.Path.Combine(work, one ? "page." + ext : "pages");
+                        if (!one) { System.IO.Directory.CreateDirectory(produced); ext = null; }
+                        var files = numbers.Select(page => one ? produced
+                            : System.IO.Path.Combine(produced, $"{baseName} {page + 1}.{format.Extension()}")).ToList();
                         _platform.PdfToImages(selected, files, format, _s.ImageDpi, _s.ImageQuality, _s.TransparentBackground);
                     }
                 }
