@@ -204,7 +204,12 @@ namespace MelriRia.Core
                 }
             }
 
-            if (System.IO.Directory.Exists(source)) System.IO.Directory.Move(source, destination);
+            if (System.IO.Directory.Exists(source))
+            {
+                System.IO.Directory.CreateDirectory(destination);
+                foreach (string file in System.IO.Directory.GetFiles(source))
+                    System.IO.File.Move(file, System.IO.Path.Combine(destination, System.IO.Path.GetFileName(file)));
+            }
             else System.IO.File.Move(source, destination);
         }
 

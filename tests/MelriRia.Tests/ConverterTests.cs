@@ -93,13 +93,19 @@ public class ConverterTests
         string dir = Make.Folder();
         Make.PhotoPdf(dir, "deck", pages: 2, size: 96);
 
-        var (exit, output) = Make.Cli(dir, "-f", "png", "--dpi", "96", "deck.pdf");
+        // The output on another volume (tmpfs) from the work folder in the temporary path.
+        string shm = Path.Combine("/dev/shm", "melriria-tests-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var (exit, output) = Make.Cli(dir, "-f", "png", "--dpi", "96", "-o", shm, "deck.pdf");
 
-        Assert.Equal(0, exit);
-        Assert.Contains("Rendering 2 pages at 96 dpi…", output);
-        string folder = Path.Combine(dir, "deck");
-        Assert.Equal(["deck 1.png", "deck 2.png"], Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n));
-        Assert.Contains($"    {folder}", output);
+            Assert.Equal(0, exit);
+            Assert.Contains("Rendering 2 pages at 96 dpi…", output);
+            string folder = Path.Combine(shm, "deck");
+            Assert.Equal(["deck 1.png", "deck 2.png"], Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Contains($"    {folder}", output);
+        }
+        finally { if (Directory.Exists(shm)) Directory.Delete(shm, true); }
     }
 
     [Fact]
