@@ -371,7 +371,7 @@ internal sealed class MainForm : Form
             try
             {
                 IEnumerable<string> files = Directory.Exists(path)
-                    ? Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories) : [path];
+                    ? Directory.EnumerateFiles(path, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }) : [path];
                 foreach (var file in files)
                 {
                     if (SourceKinds.Detect(file) == null) { skipped++; continue; }

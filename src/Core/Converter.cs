@@ -143,7 +143,7 @@ namespace MelriRia.Core
                 default:
                     progress(Lang.T("Exporting with %@…", kind.ToString()));
                     _platform.OfficeExport(input, kind, OutputFormat.Pdf, pdf, _s.Grayscale);
-                    if (_s.Grayscale) notes.Add(Lang.T("Grayscale is PowerPoint's own grayscale export."));
+                    if (_s.Grayscale && kind == SourceKind.PowerPoint) notes.Add(Lang.T("Grayscale is PowerPoint's own grayscale export."));
                     break;
             }
             return pdf;

@@ -60,7 +60,7 @@ public static class Lang
                 var digitsEnd = pos + 1;
                 while (digitsEnd < format.Length && char.IsDigit(format[digitsEnd]))
                     digitsEnd++;
-                precision = int.Parse(format[(pos + 1)..digitsEnd], CultureInfo.InvariantCulture);
+                precision = digitsEnd > pos + 1 ? int.Parse(format[(pos + 1)..digitsEnd], CultureInfo.InvariantCulture) : 0;
                 pos = digitsEnd;
             }
 
@@ -86,6 +86,7 @@ public static class Lang
                         .ToString("F" + digits.ToString(), CultureInfo.InvariantCulture));
                     break;
                 default:
+                    if (explicitIndex < 0) next--;
                     sb.Append(format, i, pos - i + 1);
                     break;
             }

@@ -29,7 +29,7 @@ public static class PageRange
             {
                 if (bits[0].Length == 0) a = 1;
                 else if (!int.TryParse(bits[0], out a)) throw ConversionException.InvalidPageRange(text);
-                if (bits[1].Length == 0) b = pageCount;
+                if (bits[1].Length == 0) b = Math.Max(a, pageCount);
                 else if (!int.TryParse(bits[1], out b)) throw ConversionException.InvalidPageRange(text);
             }
             else throw ConversionException.InvalidPageRange(text);

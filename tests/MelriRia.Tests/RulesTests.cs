@@ -14,6 +14,7 @@ public class RulesTests
         Assert.Equal([8, 9], PageRange.Parse("9–12, 40", 10));   // past the end is ignored
         Assert.Null(PageRange.Parse("", 10));
         Assert.Null(PageRange.Parse("1-", 10));                   // every page is no range at all
+        Assert.Equal([0], PageRange.Parse("1, 12-", 10));         // an open end past the end is ignored too
     }
 
     [Theory]
@@ -40,6 +41,7 @@ public class RulesTests
         Assert.Equal("a 3 1.50 % 3 %q", Lang.Fill("%@ %d %.2f %% %2$@ %q", ["a", 3, 1.5, "b"]));
         Assert.Equal("2 then 1", Lang.Fill("%2$@ then %1$@", [1, 2]));
         Assert.Equal("missing: ", Lang.Fill("missing: %@", []));
+        Assert.Equal("50% off, 3 left. 100%.", Lang.Fill("50% off, %d left. 100%.", [3]));
         try
         {
             Lang.Arabic = true;
