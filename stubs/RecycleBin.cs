@@ -1,5 +1,5 @@
 // Stand-in for the Recycle Bin deletes of Microsoft.VisualBasic.FileIO.FileSystem (absent from Mono),
-// as src/platform/WinPlatform.cs calls them: SendToRecycleBin moves the file or folder into the
+// as src/MelriRia.App/WinPlatform.cs calls them: SendToRecycleBin moves the file or folder into the
 // freedesktop.org home Trash ($XDG_DATA_HOME/Trash, by default ~/.local/share/Trash), with the
 // .trashinfo record that file managers use to show and restore it.
 using System.Text;

@@ -1,4 +1,4 @@
-// Stand-in for the WinRT basics that src/MelriRia.App/WinCodec.cs and src/platform/WinPlatform.cs
+// Stand-in for the WinRT basics that src/MelriRia.App/WinCodec.cs and src/MelriRia.App/WinPlatform.cs
 // touch: Windows.Foundation (Size, PropertyType, IAsyncOperation with its AsTask), Windows.UI.Color,
 // Windows.Storage.StorageFile, Windows.Storage.Streams (a buffer over a byte array, an in-memory
 // random-access stream) and byte[].AsBuffer(); async members return Task.

@@ -1,5 +1,5 @@
 // Stand-in for WinRT's Windows.Graphics.Imaging, only the members src/MelriRia.App/WinCodec.cs and
-// src/platform/WinPlatform.cs call, over Mono's System.Drawing (libgdiplus): it decodes JPEG, PNG, GIF,
+// src/MelriRia.App/WinPlatform.cs call, over Mono's System.Drawing (libgdiplus): it decodes JPEG, PNG, GIF,
 // BMP and TIFF, reads JPEGs' EXIF orientation, turns pictures upright and writes PNG. HEIC/HEIF is decoded
 // by libheif's heif-convert and encoded by heif-enc, WebP decoded by dwebp. Done here: JPEG writing with
 // LibJpeg.NET (libgdiplus can't write one-component gray JPEGs), TIFF writing (libgdiplus's is uncompressed,

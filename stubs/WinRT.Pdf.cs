@@ -1,6 +1,6 @@
 // Stand-in for WinRT's Windows.Data.Pdf over poppler: pdfinfo for the pages and their sizes,
 // pdftocairo to render one page as PNG; only the members src/MelriRia.App/WinCodec.cs and
-// src/platform/WinPlatform.cs call. A document given as a stream is written to a temporary
+// src/MelriRia.App/WinPlatform.cs call. A document given as a stream is written to a temporary
 // file for each run of a tool, and the temporary folder is removed after it.
 using System.Globalization;
 using System.Text.RegularExpressions;

@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Nodes;
-
 namespace MelriRia.Core;
 
 public sealed record PixelImage(int Width, int Height, int Components, byte[] Data, int BitsPerComponent = 8);
