@@ -2,11 +2,11 @@ using System.Text.Json.Nodes;
 
 namespace MelriRia.Core;
 
-    // ------------------------------------------------------------------
-    // The conversion pipeline. Images are replaced as object
-    // updates (graph-based edit, see PdfGraph) and the file is then
-    // rewritten in a single qpdf pass.
-    public static class PdfEngine
+// ------------------------------------------------------------------
+// The conversion pipeline. Images are replaced as object
+// updates (graph-based edit, see PdfGraph) and the file is then
+// rewritten in a single qpdf pass.
+public static class PdfEngine
 {
     /// <summary>What to do with the embedded images.</summary>
     public abstract record ImagePolicy
@@ -66,13 +66,12 @@ namespace MelriRia.Core;
                         return Lang.T("The picture is pixel-identical; lossless packing only.");
                     return Lang.T("All %d pictures pixel-identical; lossless packing only.", Total);
                 }
-                int kept4 = Total - Downsampled - KeptSmallerOriginal;
-                var parts4 = new List<string>();
-                if (Downsampled > 0) parts4.Add(Lang.T("%@ resized to %d ppi without JPEG", Lang.Pictures(Downsampled), (int)ppi));
-                if (KeptSmallerOriginal > 0) parts4.Add(Lang.T("%@ above %d ppi kept as-is (lossless resizing would be larger)", Lang.Pictures(KeptSmallerOriginal), (int)ppi));
-                if (kept4 > 0) parts4.Add(Lang.T("%@ untouched", Lang.Pictures(kept4)));
-                string joined4 = string.Join(Lang.ListComma, parts4);
-                return Lang.T("%@. Vectors untouched.", joined4);
+                int untouched = Total - Downsampled - KeptSmallerOriginal;
+                var losslessParts = new List<string>();
+                if (Downsampled > 0) losslessParts.Add(Lang.T("%@ resized to %d ppi without JPEG", Lang.Pictures(Downsampled), (int)ppi));
+                if (KeptSmallerOriginal > 0) losslessParts.Add(Lang.T("%@ above %d ppi kept as-is (lossless resizing would be larger)", Lang.Pictures(KeptSmallerOriginal), (int)ppi));
+                if (untouched > 0) losslessParts.Add(Lang.T("%@ untouched", Lang.Pictures(untouched)));
+                return Lang.T("%@. Vectors untouched.", string.Join(Lang.ListComma, losslessParts));
             }
             int left = Total - Downsampled - Reencoded;
             var parts = new List<string>();
@@ -210,7 +209,7 @@ namespace MelriRia.Core;
         (ctx.PageLong, ctx.PageShort) = LargestPage(ctx.Graph);  //  largest page size in the document (points) after inheritance
 
         //  image work list: (streamRef, factor in (0,1] for downsample | 1 for re-encode-only)
-        var work2 = new List<(string Ref, double Factor)>();
+        var worklist = new List<(string Ref, double Factor)>();
         foreach (var streamRef in refs)
         {
             if (ctx.Graph.StreamDict(streamRef) is not { } dict || PdfGraph.Int(dict["/Width"]) is not { } w || PdfGraph.Int(dict["/Height"]) is not { } h)
@@ -221,22 +220,22 @@ namespace MelriRia.Core;
             {
                 //  lossless: only images above the target resolution, downsampled
                 case ImagePolicy.Lossless { MaxPpi: { } maxPpi } when ppi is { } p && p > maxPpi * 1.08:
-                    work2.Add((streamRef, maxPpi / p));
+                    worklist.Add((streamRef, maxPpi / p));
                     break;
 
                 //  lossy: every image is re-encoded, those above the target resolution downsampled first
                 case ImagePolicy.Lossy { Compression: var c }:
-                    work2.Add((streamRef, ppi is { } p3 && p3 > c.Ppi * 1.08 ? c.Ppi / p3 : 1.0));
+                    worklist.Add((streamRef, ppi is { } placed && placed > c.Ppi * 1.08 ? c.Ppi / placed : 1.0));
                     break;
             }
         }
-        if (work2.Count == 0) return updates;
+        if (worklist.Count == 0) return updates;
 
-        var paletteRefs = work2.Select(p => ctx.PaletteRef(p.Ref)).Where(x => x != null).Select(x => x!).Distinct().ToList();
-        ctx.Dumped = ctx.Graph.DumpStreams([.. work2.Select(p => p.Ref), .. paletteRefs], pdf, work, "all");
+        var paletteRefs = worklist.Select(p => ctx.PaletteRef(p.Ref)).Where(x => x != null).Select(x => x!).Distinct().ToList();
+        ctx.Dumped = ctx.Graph.DumpStreams([.. worklist.Select(p => p.Ref), .. paletteRefs], pdf, work, "all");
         var palettes = paletteRefs.Where(ctx.Dumped.ContainsKey).ToDictionary(x => x, ctx.DataFile);
 
-        foreach (var (streamRef, factor) in work2)
+        foreach (var (streamRef, factor) in worklist)
         {
             if (ctx.Graph.StreamDict(streamRef) is not { } dict || !ctx.Dumped.TryGetValue(streamRef, out var dumped))
                 continue;
