@@ -8,10 +8,10 @@ namespace MelriRia.Core;
 /// which it is placed (limiting axis, minimum over placements).</summary>
 public sealed class Placement
 {
-    private readonly record struct M(double A, double B, double C, double D, double E, double F)
+    private readonly record struct Matrix(double A, double B, double C, double D, double E, double F)
     {
-        public static readonly M Identity = new(1, 0, 0, 1, 0, 0);
-        public M Then(M t) => new(
+        public static readonly Matrix Identity = new(1, 0, 0, 1, 0, 0);
+        public Matrix Then(Matrix t) => new(
             A * t.A + B * t.C,
             A * t.B + B * t.D,
             C * t.A + D * t.C,
@@ -73,7 +73,7 @@ public sealed class Placement
                     }
                 }
             }
-            placement.Run([.. content], M.Identity, graph.PageResources(page) ?? []);
+            placement.Run([.. content], Matrix.Identity, graph.PageResources(page) ?? []);
             placement.Annotations(page);
         }
         return placement._ppi;
@@ -130,7 +130,7 @@ public sealed class Placement
             return;
         }
         double[] b = [.. bArray.Select(x => PdfGraph.Num(x)!.Value)];
-        M matrix = M.Identity;
+        Matrix matrix = Matrix.Identity;
         if (dict["/Matrix"] is JsonArray mArray && mArray.Count == 6
             && mArray.All(x => PdfGraph.Num(x) != null))
         {
@@ -151,8 +151,8 @@ public sealed class Placement
             xMax = Math.Max(xMax, tx);
             yMax = Math.Max(yMax, ty);
         }
-        double width = Math.Min(rect[0], rect[2]);
-        double height = Math.Min(rect[1], rect[3]);
+        double left = Math.Min(rect[0], rect[2]);
+        double bottom = Math.Min(rect[1], rect[3]);
         double rectWidth = Math.Abs(rect[2] - rect[0]);
         double rectHeight = Math.Abs(rect[3] - rect[1]);
         if (xMax - xMin <= 0.01 || yMax - yMin <= 0.01 || rectWidth <= 0.01 || rectHeight <= 0.01)
@@ -170,7 +170,7 @@ public sealed class Placement
         {
             return;
         }
-        Run(data, matrix.Then(new M(sx, 0, 0, sy, width - xMin * sx, height - yMin * sy)),
+        Run(data, matrix.Then(new Matrix(sx, 0, 0, sy, left - xMin * sx, bottom - yMin * sy)),
             _graph.Dictionary(dict["/Resources"]) ?? []);
     }
 
@@ -202,10 +202,10 @@ public sealed class Placement
         }
     }
 
-    private void Run(byte[] content, M start, JsonObject resources)
+    private void Run(byte[] content, Matrix start, JsonObject resources)
     {
-        M ctm = start;
-        Stack<M> saved = [];
+        Matrix ctm = start;
+        Stack<Matrix> saved = [];
         List<string> operands = [];
         int length = content.Length;
         int i = 0;
@@ -257,7 +257,7 @@ public sealed class Placement
                 i++;
                 continue;
             }
-            int start2 = i;
+            int tokenStart = i;
             if (c == '/')
             {
                 i++;
@@ -266,12 +266,12 @@ public sealed class Placement
             {
                 i++;
             }
-            if (i == start2)
+            if (i == tokenStart)
             {
                 i++;
                 continue;
             }
-            string token = Encoding.Latin1.GetString(content, start2, i - start2);
+            string token = Encoding.Latin1.GetString(content, tokenStart, i - tokenStart);
             if (token[0] == '/' || token[0] is '+' or '-' or '.' || char.IsDigit(token[0]))
             {
                 operands.Add(token);
@@ -291,8 +291,8 @@ public sealed class Placement
                 case "cm":
                     if (operands.Count >= 6)
                     {
-                        double[] n = [.. operands.Skip(operands.Count - 6).Select(N)];
-                        ctm = new M(n[0], n[1], n[2], n[3], n[4], n[5]).Then(ctm);
+                        double[] n = [.. operands.Skip(operands.Count - 6).Select(Number)];
+                        ctm = new Matrix(n[0], n[1], n[2], n[3], n[4], n[5]).Then(ctm);
                     }
                     break;
                 case "Do":
@@ -312,7 +312,7 @@ public sealed class Placement
 
     /// <summary>Images record their resolution (and that of their soft mask); form XObjects are run
     /// recursively through their matrices.</summary>
-    private void Do(string name, M ctm, JsonObject resources)
+    private void Do(string name, Matrix ctm, JsonObject resources)
     {
         JsonObject? xobjects = _graph.Dictionary(resources["/XObject"]);
         if (xobjects == null || PdfGraph.Str(xobjects[name]) is not { } reference || !PdfGraph.IsRef(reference))
@@ -344,7 +344,7 @@ public sealed class Placement
             case "/Form":
                 if (_depth < 12 && _streams.TryGetValue(reference, out PdfGraph.Dumped? dumped))
                 {
-                    M matrix = M.Identity;
+                    Matrix matrix = Matrix.Identity;
                     if (dict["/Matrix"] is JsonArray mArray && mArray.Count == 6
                         && mArray.All(x => PdfGraph.Num(x) != null))
                     {
@@ -380,12 +380,12 @@ public sealed class Placement
             candidate);
     }
 
-    private static double N(string s) =>
+    private static double Number(string s) =>
         double.TryParse(s, System.Globalization.NumberStyles.Float,
             System.Globalization.CultureInfo.InvariantCulture, out double value) ? value : 0;
 
     private static bool IsSpace(byte b) =>
-        b is (byte)0 or (byte)9 or (byte)10 or (byte)12 or (byte)13 or (byte)' ';
+        b is 0 or 9 or 10 or 12 or 13 or (byte)' ';
 
     private static bool IsDelim(byte b) =>
         b is (byte)'(' or (byte)')' or (byte)'/' or (byte)'%' or (byte)'[' or (byte)']' or (byte)'<' or (byte)'>'
