@@ -74,13 +74,13 @@ public static class HeavyPages
         JsonObject copy = PdfGraph.Copy(page);
         copy.Remove("/Annots");
         string fragment = Path.Combine(work, $"heavy-page-{Guid.NewGuid():N}.json");
-        string no_annots = Path.Combine(work, $"heavy-page-{Guid.NewGuid():N}.pdf");
+        string noAnnots = Path.Combine(work, $"heavy-page-{Guid.NewGuid():N}.pdf");
         PdfGraph.WriteUpdate(new JsonObject
         {
             ["obj:" + graph.PageRefs[0]] = new JsonObject { ["value"] = copy }
         }, graph.MaxObjectId, fragment);
-        Qpdf.Run([single, "--update-from-json=" + fragment, no_annots], work);
-        return no_annots;
+        Qpdf.Run([single, "--update-from-json=" + fragment, noAnnots], work);
+        return noAnnots;
     }
 
     private static double[]? Box(JsonNode? n)
@@ -146,29 +146,29 @@ public static class HeavyPages
     {
         using var ms = new MemoryStream();
         var offsets = new List<long>();
-        void A(string t) => ms.Write(Encoding.ASCII.GetBytes(t));
-        void Obj(Action body) { offsets.Add(ms.Position); A($"{offsets.Count} 0 obj\n"); body(); A("\nendobj\n"); }
-        A("%PDF-1.4\n");
-        Obj(() => A("<< /Type /Catalog /Pages 2 0 R >>"));
-        Obj(() => A($"<< /Type /Pages /Kids [{string.Join(" ", pages.Select((_, i) => $"{3 + i * 3} 0 R"))}] /Count {pages.Count} >>"));
+        void Write(string t) => ms.Write(Encoding.ASCII.GetBytes(t));
+        void Obj(Action body) { offsets.Add(ms.Position); Write($"{offsets.Count} 0 obj\n"); body(); Write("\nendobj\n"); }
+        Write("%PDF-1.4\n");
+        Obj(() => Write("<< /Type /Catalog /Pages 2 0 R >>"));
+        Obj(() => Write($"<< /Type /Pages /Kids [{string.Join(" ", pages.Select((_, i) => $"{3 + i * 3} 0 R"))}] /Count {pages.Count} >>"));
         for (int i = 0; i < pages.Count; i++)
         {
             var (b, jpeg, w, h) = pages[i];
             int pageId = 3 + i * 3;
-            Obj(() => A($"<< /Type /Page /Parent 2 0 R /MediaBox [{F(b[0])} {F(b[1])} {F(b[2])} {F(b[3])}] /Resources << /XObject << /KPHeavy {pageId + 1} 0 R >> >> /Contents {pageId + 2} 0 R >>"));
+            Obj(() => Write($"<< /Type /Page /Parent 2 0 R /MediaBox [{F(b[0])} {F(b[1])} {F(b[2])} {F(b[3])}] /Resources << /XObject << /KPHeavy {pageId + 1} 0 R >> >> /Contents {pageId + 2} 0 R >>"));
             Obj(() =>
             {
-                A($"<< /Type /XObject /Subtype /Image /Width {w} /Height {h} /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length {jpeg.Length} >>\nstream\n");
+                Write($"<< /Type /XObject /Subtype /Image /Width {w} /Height {h} /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length {jpeg.Length} >>\nstream\n");
                 ms.Write(jpeg);
-                A("\nendstream");
+                Write("\nendstream");
             });
             string content = $"q {F(b[2] - b[0])} 0 0 {F(b[3] - b[1])} {F(b[0])} {F(b[1])} cm /KPHeavy Do Q";
-            Obj(() => A($"<< /Length {content.Length} >>\nstream\n{content}\nendstream"));
+            Obj(() => Write($"<< /Length {content.Length} >>\nstream\n{content}\nendstream"));
         }
         long xref = ms.Position;
-        A($"xref\n0 {offsets.Count + 1}\n0000000000 65535 f \n");
-        foreach (long offset in offsets) A(offset.ToString("D10") + " 00000 n \n");
-        A($"trailer\n<< /Size {offsets.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        Write($"xref\n0 {offsets.Count + 1}\n0000000000 65535 f \n");
+        foreach (long offset in offsets) Write(offset.ToString("D10") + " 00000 n \n");
+        Write($"trailer\n<< /Size {offsets.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
         File.WriteAllBytes(path, ms.ToArray());
     }
     internal static string F(double v) => v.ToString("0.####", CultureInfo.InvariantCulture);
