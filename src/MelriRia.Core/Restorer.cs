@@ -38,11 +38,11 @@ public static class Restorer
         var owned = targets.Where(t => Candidates(t, candidates).Count > 0).ToList();
         result.Unmatched = targets.Count - owned.Count;
         if (owned.Count == 0) return result;
-        var pages = graph.DumpStreams(owned.Select(t => t.Ref).ToList(), pdf, work, "generalized");
+        var dumped = graph.DumpStreams(owned.Select(t => t.Ref).ToList(), pdf, work, "generalized");
         var updates = new JsonObject();
         foreach (var t in owned) {
             byte[]? thumb = null;
-            if (pages.TryGetValue(t.Ref, out var x)) try { thumb = codec.Thumbnail(File.ReadAllBytes(x.DataFile)); } catch (IOException) { }
+            if (dumped.TryGetValue(t.Ref, out var stream)) try { thumb = codec.Thumbnail(File.ReadAllBytes(stream.DataFile)); } catch (IOException) { }
             if (thumb is null) { result.Unmatched++; continue; }
             var scored = Candidates(t, candidates).Select(c => (c, d: Distance(c.Thumb, thumb!))).Where(x => x.d < 14).ToList();
             if (scored.Count == 0) { result.Unmatched++; continue; }      // no confident identity
