@@ -336,8 +336,7 @@ public static class MiniPdf
         if (lines.Count == 0) lines.Add("");
         var w = new Writer();
         int pages = w.Reserve();
-        var header = $"<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>";
-        int font = w.Object(header);
+        int font = w.Object("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>");
         var kids = new List<int>();
         for (var start = 0; start < lines.Count; start += LinesPerPage)
         {
