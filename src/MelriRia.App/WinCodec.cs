@@ -65,21 +65,21 @@ internal sealed class WinCodec : IPixelCodec
         // Wrap the raw JPEG 2000 codestream in a minimal one-image PDF; Windows.Data.Pdf
         // decodes it and we rasterise the single page.
         using var ms = new MemoryStream();
-        void T(string t) => ms.Write(System.Text.Encoding.ASCII.GetBytes(t));
+        void Write(string t) => ms.Write(System.Text.Encoding.ASCII.GetBytes(t));
         var objs = new List<long>();
         string content = $"q {width} 0 0 {height} 0 0 cm /I Do Q";
-        T("%PDF-1.5\n");
-        objs.Add(ms.Position); T("1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n");
-        objs.Add(ms.Position); T("2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 >> endobj\n");
-        objs.Add(ms.Position); T($"3 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 {width} {height}] /Resources << /XObject << /I 4 0 R >> >> /Contents 5 0 R >> endobj\n");
-        objs.Add(ms.Position); T($"4 0 obj << /Type /XObject /Subtype /Image /Width {width} /Height {height} /Filter /JPXDecode /Length {jpx.Length} >>\nstream\n");
+        Write("%PDF-1.5\n");
+        objs.Add(ms.Position); Write("1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n");
+        objs.Add(ms.Position); Write("2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 >> endobj\n");
+        objs.Add(ms.Position); Write($"3 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 {width} {height}] /Resources << /XObject << /I 4 0 R >> >> /Contents 5 0 R >> endobj\n");
+        objs.Add(ms.Position); Write($"4 0 obj << /Type /XObject /Subtype /Image /Width {width} /Height {height} /Filter /JPXDecode /Length {jpx.Length} >>\nstream\n");
         ms.Write(jpx);
-        T("\nendstream endobj\n");
-        objs.Add(ms.Position); T($"5 0 obj << /Length {content.Length} >>\nstream\n{content}\nendstream endobj\n");
+        Write("\nendstream endobj\n");
+        objs.Add(ms.Position); Write($"5 0 obj << /Length {content.Length} >>\nstream\n{content}\nendstream endobj\n");
         var xref = ms.Position;
-        T("xref\n0 6\n0000000000 65535 f \n");
-        foreach (var o in objs) T(o.ToString("D10") + " 00000 n \n");
-        T($"trailer << /Size 6 /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        Write("xref\n0 6\n0000000000 65535 f \n");
+        foreach (var o in objs) Write(o.ToString("D10") + " 00000 n \n");
+        Write($"trailer << /Size 6 /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
 
         using var s = await Stream(ms.ToArray());
         var doc = await PdfDocument.LoadFromStreamAsync(s);
@@ -95,7 +95,7 @@ internal sealed class WinCodec : IPixelCodec
         await page.RenderToStreamAsync(png, opt);
         png.Seek(0);
         var dec = await BitmapDecoder.CreateAsync(png);
-        if ((long)dec.PixelWidth != width || (long)dec.PixelHeight != height) return null;
+        if (dec.PixelWidth != width || dec.PixelHeight != height) return null;
         return await Pixels(dec, components, ExifOrientationMode.IgnoreExifOrientation);
     });
 
@@ -104,7 +104,7 @@ internal sealed class WinCodec : IPixelCodec
         byte[] bytes = await File.ReadAllBytesAsync(pdf);
         using var s = await Stream(bytes);
         var doc = await PdfDocument.LoadFromStreamAsync(s);
-        if (pageIndex < 0 || pageIndex >= (long)doc.PageCount) return null;
+        if (pageIndex < 0 || pageIndex >= doc.PageCount) return null;
         using var page = doc.GetPage((uint)pageIndex);
         var opt = new PdfPageRenderOptions
         {
@@ -123,12 +123,12 @@ internal sealed class WinCodec : IPixelCodec
     public byte[] EncodeJpeg(PixelImage image, double quality) => Run(async () =>
     {
         if (image.BitsPerComponent != 8) return null;
-        using var _stream = new InMemoryRandomAccessStream();
+        using var output = new InMemoryRandomAccessStream();
         var props = new BitmapPropertySet
         {
             ["ImageQuality"] = new BitmapTypedValue((float)Math.Clamp(quality, 0.01, 1.0), Windows.Foundation.PropertyType.Single)
         };
-        var enc = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, _stream, props);
+        var enc = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, output, props);
         if (image.Components == 1)
             enc.SetPixelData(BitmapPixelFormat.Gray8, BitmapAlphaMode.Ignore,
                 (uint)image.Width, (uint)image.Height, 72, 72, image.Data);
@@ -146,9 +146,9 @@ internal sealed class WinCodec : IPixelCodec
                 (uint)image.Width, (uint)image.Height, 72, 72, bgra);
         }
         await enc.FlushAsync();
-        var bytes = new byte[_stream.Size];
-        _stream.Seek(0);
-        await _stream.ReadAsync(bytes.AsBuffer(), (uint)bytes.Length, InputStreamOptions.None);
+        var bytes = new byte[output.Size];
+        output.Seek(0);
+        await output.ReadAsync(bytes.AsBuffer(), (uint)bytes.Length, InputStreamOptions.None);
         return bytes;
     });
 
