@@ -5,13 +5,13 @@ namespace MelriRia.Core
     /// </summary>
     public sealed class Converter
     {
-        readonly ExportSettings _s;
+        readonly ExportSettings _settings;
         readonly string _password;
         readonly IPlatform _platform;
 
         public Converter(ExportSettings settings, IPlatform platform, string password = "")
         {
-            _s = settings;
+            _settings = settings;
             _platform = platform;
             _password = password;
         }
@@ -24,7 +24,7 @@ namespace MelriRia.Core
         {
             var kind = SourceKinds.Detect(input)
                 ?? throw ConversionException.Unsupported(System.IO.Path.GetExtension(input).TrimStart('.'));
-            var format = _s.Format;
+            var format = _settings.Format;
             if (!kind.SupportedOutputs().Contains(format)) throw ConversionException.NotSupported(format, kind);
             if (kind is SourceKind.Keynote or SourceKind.Pages or SourceKind.Numbers)
                 throw new ConversionException(Lang.T("%@ files need Apple's %@, which is on the Mac.", kind.Label(), kind.ToString()));
@@ -48,7 +48,7 @@ namespace MelriRia.Core
                     string text = _platform.ExtractText(input, kind) ?? throw new ConversionException(kind == SourceKind.Pdf
                         ? Lang.T("Text from a PDF needs %@ for Mac for now; text from PowerPoint, Word and Excel files works here.", Lang.AppName)
                         : Lang.T("The text could not be read."));
-                    if (_s.PageRange.Trim().Length > 0)
+                    if (_settings.PageRange.Trim().Length > 0)
                         notes.Add(Lang.T("Page ranges apply to PDF and picture exports; the text is the whole file."));
                     produced = System.IO.Path.Combine(work, "text.txt");
                     System.IO.File.WriteAllText(produced, text);
@@ -57,19 +57,19 @@ namespace MelriRia.Core
                 {
                     progress(Lang.T("Exporting with %@…", kind.ToString()));
                     produced = System.IO.Path.Combine(work, "export.pptx");
-                    _platform.OfficeExport(input, kind, OutputFormat.Pptx, produced, _s.Grayscale);
+                    _platform.OfficeExport(input, kind, OutputFormat.Pptx, produced, _settings.Grayscale);
                 }
                 else
                 {
                     string pdf = SourcePdf(input, kind, work, notes, progress);
                     int pageCount = Qpdf.PageCount(pdf, work);
-                    var pages = PageRange.Parse(_s.PageRange, pageCount);
+                    var pages = PageRange.Parse(_settings.PageRange, pageCount);
                     if (format == OutputFormat.Pdf)
                     {
                         string appExport = null, app = kind.ToString();
                         int restoreFrom = notes.Count, restoreCount = 0;
                         if (kind is SourceKind.PowerPoint or SourceKind.Word or SourceKind.Excel
-                            && _s.RestoreOriginalImages && Restorer.Supports(input))
+                            && _settings.RestoreOriginalImages && Restorer.Supports(input))
                         {
                             progress(Lang.T("Restoring original pictures…"));
                             string restored = System.IO.Path.Combine(work, "restored.pdf");
@@ -100,13 +100,13 @@ namespace MelriRia.Core
                     {
                         string selected = SelectPages(pages, pdf, work, codec);
                         var numbers = pages ?? Enumerable.Range(0, pageCount).ToList();
-                        progress(Lang.T("Rendering %@ at %d dpi…", Lang.Pages(numbers.Count), (int)System.Math.Round(_s.ImageDpi)));
+                        progress(Lang.T("Rendering %@ at %d dpi…", Lang.Pages(numbers.Count), (int)System.Math.Round(_settings.ImageDpi)));
                         bool one = numbers.Count == 1;
                         produced = System.IO.Path.Combine(work, one ? "page." + ext : "pages");
                         if (!one) { System.IO.Directory.CreateDirectory(produced); ext = null; }
                         var files = numbers.Select(page => one ? produced
                             : System.IO.Path.Combine(produced, $"{baseName} {page + 1}.{format.Extension()}")).ToList();
-                        _platform.PdfToImages(selected, files, format, _s.ImageDpi, _s.ImageQuality, _s.TransparentBackground);
+                        _platform.PdfToImages(selected, files, format, _settings.ImageDpi, _settings.ImageQuality, _settings.TransparentBackground);
                     }
                 }
 
@@ -126,7 +126,7 @@ namespace MelriRia.Core
         /// <summary>The source as a PDF: a PDF as it is, anything else exported or typeset into the work folder.</summary>
         string SourcePdf(string input, SourceKind kind, string work, System.Collections.Generic.List<string> notes, System.Action<string> progress)
         {
-            if (_s.Grayscale && kind != SourceKind.PowerPoint)
+            if (_settings.Grayscale && kind != SourceKind.PowerPoint)
                 notes.Add(Lang.T("Grayscale on Windows comes from PowerPoint's own export, so it is for PowerPoint files; this file keeps its colours."));
             if (kind == SourceKind.Pdf) return input;
             string pdf = System.IO.Path.Combine(work, "source.pdf");
@@ -142,8 +142,8 @@ namespace MelriRia.Core
                     break;
                 default:
                     progress(Lang.T("Exporting with %@…", kind.ToString()));
-                    _platform.OfficeExport(input, kind, OutputFormat.Pdf, pdf, _s.Grayscale);
-                    if (_s.Grayscale && kind == SourceKind.PowerPoint) notes.Add(Lang.T("Grayscale is PowerPoint's own grayscale export."));
+                    _platform.OfficeExport(input, kind, OutputFormat.Pdf, pdf, _settings.Grayscale);
+                    if (_settings.Grayscale && kind == SourceKind.PowerPoint) notes.Add(Lang.T("Grayscale is PowerPoint's own grayscale export."));
                     break;
             }
             return pdf;
@@ -163,27 +163,27 @@ namespace MelriRia.Core
         /// </summary>
         string Reserve(string directory, string baseName, string ext, string source)
         {
-            string Url(string n) => ext is null ? System.IO.Path.Combine(directory, n)
-                                                : System.IO.Path.Combine(directory, n + "." + ext);
+            string PathFor(string n) => ext is null ? System.IO.Path.Combine(directory, n)
+                                                    : System.IO.Path.Combine(directory, n + "." + ext);
 
-            bool Taken(string u) => Reserved.Contains(u)
-                || (_s.ExistingFilePolicy == ExistingFilePolicy.KeepBoth
-                    && (System.IO.File.Exists(u) || System.IO.Directory.Exists(u)));
+            bool Taken(string candidate) => Reserved.Contains(candidate)
+                || (_settings.ExistingFilePolicy == ExistingFilePolicy.KeepBoth
+                    && (System.IO.File.Exists(candidate) || System.IO.Directory.Exists(candidate)));
 
             lock (ReservationLock)
             {
-                string name = baseName + _s.FileSuffix;
-                string url = Url(name);
+                string name = baseName + _settings.FileSuffix;
+                string path = PathFor(name);
 
-                if (string.Equals(System.IO.Path.GetFullPath(url), System.IO.Path.GetFullPath(source),
+                if (string.Equals(System.IO.Path.GetFullPath(path), System.IO.Path.GetFullPath(source),
                                   System.StringComparison.OrdinalIgnoreCase))
-                { name += " (optimized)"; url = Url(name); }
+                { name += " (optimized)"; path = PathFor(name); }
 
                 int i = 2;
-                while (Taken(url)) { url = Url($"{name} {i}"); i++; }
+                while (Taken(path)) { path = PathFor($"{name} {i}"); i++; }
 
-                Reserved.Add(url);
-                return url;
+                Reserved.Add(path);
+                return path;
             }
         }
 
@@ -234,15 +234,15 @@ namespace MelriRia.Core
         {
             PdfEngine.Options Opt(PdfEngine.ImagePolicy p) => new PdfEngine.Options
             {
-                Policy = p, PageIndices = pages, StripMetadata = _s.StripMetadata,
+                Policy = p, PageIndices = pages, StripMetadata = _settings.StripMetadata,
                 Password = _password.Length == 0 ? null : _password,
                 OptimizeStructure = p is not PdfEngine.ImagePolicy.Untouched,
-                HeavyPagesToPicture = _s.HeavyPagesToPicture,
+                HeavyPagesToPicture = _settings.HeavyPagesToPicture,
             };
 
-            if (_s.Preset == QualityPreset.TargetSize)
+            if (_settings.Preset == QualityPreset.TargetSize)
             {
-                long budget = (long)(_s.TargetSizeMb * 1_000_000.0);
+                long budget = (long)(_settings.TargetSizeMb * 1_000_000.0);
 
                 progress(Lang.T("Checking lossless size…"));
                 string lossless = System.IO.Path.Combine(work, "target-lossless.pdf");
@@ -326,8 +326,8 @@ namespace MelriRia.Core
                 notes.Insert(1, Lang.T("%@ with heavy drawings became one picture each; their text can no longer be selected.",
                                        Lang.Pages(report.FlattenedPages)));
 
-            if (policy is PdfEngine.ImagePolicy.Lossy && _s.NeverLarger
-                && pages is null && _password.Length == 0 && !_s.StripMetadata
+            if (policy is PdfEngine.ImagePolicy.Lossy && _settings.NeverLarger
+                && pages is null && _password.Length == 0 && !_settings.StripMetadata
                 && FileSize.Bytes(output) > FileSize.Bytes(chosen))
             {
                 System.IO.File.Copy(chosen, output, true);
@@ -339,24 +339,24 @@ namespace MelriRia.Core
         {
             get
             {
-                return _s.Preset switch
+                return _settings.Preset switch
                 {
                     QualityPreset.Original => new PdfEngine.ImagePolicy.Untouched(),
                     QualityPreset.Print => new PdfEngine.ImagePolicy.Lossless(null),
                     QualityPreset.High => new PdfEngine.ImagePolicy.Lossless(300),
                     QualityPreset.TargetSize => new PdfEngine.ImagePolicy.Lossless(300),
-                    QualityPreset.Custom => new PdfEngine.ImagePolicy.Lossy(new ImageCompression(_s.CustomPpi, _s.CustomQuality)),
-                    _ => new PdfEngine.ImagePolicy.Lossy(QualityPresets.Fixed(_s.Preset)!.Value)
+                    QualityPreset.Custom => new PdfEngine.ImagePolicy.Lossy(new ImageCompression(_settings.CustomPpi, _settings.CustomQuality)),
+                    _ => new PdfEngine.ImagePolicy.Lossy(QualityPresets.Fixed(_settings.Preset)!.Value)
                 };
             }
         }
 
         string OutputDirectory(string input)
         {
-            if (_s.SaveNextToOriginal) return System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(input))!;
-            if (string.IsNullOrEmpty(_s.OutputFolderPath)) throw ConversionException.OutputFolderMissing();
-            System.IO.Directory.CreateDirectory(_s.OutputFolderPath);
-            return _s.OutputFolderPath;
+            if (_settings.SaveNextToOriginal) return System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(input))!;
+            if (string.IsNullOrEmpty(_settings.OutputFolderPath)) throw ConversionException.OutputFolderMissing();
+            System.IO.Directory.CreateDirectory(_settings.OutputFolderPath);
+            return _settings.OutputFolderPath;
         }
     }
 }
